@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Veltefen.Cryptography;
+using Org.BouncyCastle.Utilities.Date;
 using ThisAssembly = System.Reflection.Assembly;
 using Veltefen.Tracker.SystemInfo;
 using Veltefen.Tracker.Transmit;
@@ -37,13 +38,13 @@ namespace Veltefen.Tracker
 
         #region Cross Session Sync/Call Home Code
 
-        private static MutexSecurity securitySettings = null;
-        internal static MutexSecurity SecuritySettings
+        private static MutexAccessSettings securitySettings = null;
+        internal static MutexAccessSettings SecuritySettings
         {
             get
             {
                 if (securitySettings == null) {
-                    securitySettings = new MutexSecurity();
+                    securitySettings = new MutexAccessSettings();
                     securitySettings.AddAccessRule(allowEveryoneRule);
                 }  
                 return securitySettings;

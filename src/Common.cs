@@ -4,6 +4,12 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Veltefen.Cryptography;
 namespace Veltefen.Tracker
 {
     class Common
@@ -127,12 +133,12 @@ namespace Veltefen.Tracker
             return null;
         }
 
-        public static string FormatListToString(List<string> listObj)
+        public static string FormatListToString<T>(List<T> listObj)
         {
             StringBuilder resultStringBuilder = new StringBuilder();
             try
             {
-                foreach (string item in listObj)
+                foreach (T item in listObj)
                 {
                     resultStringBuilder.Append(item + "&&");
                 }
@@ -194,12 +200,12 @@ namespace Veltefen.Tracker
             try
             {
                 byte[] data = System.Convert.FromBase64String(publicKey);
-                Cryptography.BigInteger modulus = new Cryptography.BigInteger(1, data);
+                BigInteger modulus = new BigInteger(1, data);
                 byte[] ExponentData = { 1, 0, 1 };
-                Cryptography.BigInteger exponent = new Cryptography.BigInteger(1, ExponentData);
+                BigInteger exponent = new BigInteger(1, ExponentData);
 
-                Cryptography.RsaKeyParameters PublicKey = new Cryptography.RsaKeyParameters(false, modulus, exponent);
-                Cryptography.RsaEngine RsaEngine = new Cryptography.RsaEngine();
+                RsaKeyParameters PublicKey = new RsaKeyParameters(false, modulus, exponent);
+                RsaEngine RsaEngine = new RsaEngine();
                 RsaEngine.Init(true, PublicKey);
                 byte[] dataBytes = Encoding.UTF8.GetBytes(stringToEncrypt);
                 byte[] dataToEncrypt = new byte[hashToEncrypt.Length + dataBytes.Length];
@@ -240,7 +246,7 @@ namespace Veltefen.Tracker
                 foreach (byte[] part in partitions)
                 {
                     byte[] toEncrypt;
-                    Cryptography.PKCSPad PKCSPad = new Cryptography.PKCSPad(1024);
+                    PKCSPad PKCSPad = new PKCSPad(1024);
                     toEncrypt = PKCSPad.PadData(part);
                     byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
                     result = Convert.ToBase64String(encryptedData);
@@ -259,12 +265,12 @@ namespace Veltefen.Tracker
             try
             {
                 byte[] data = System.Convert.FromBase64String(publicKey);
-                Cryptography.BigInteger modulus = new Cryptography.BigInteger(1, data);
+                BigInteger modulus = new BigInteger(1, data);
                 byte[] ExponentData = { 1, 0, 1 };
-                Cryptography.BigInteger exponent = new Cryptography.BigInteger(1, ExponentData);
+                BigInteger exponent = new BigInteger(1, ExponentData);
 
-                Cryptography.RsaKeyParameters PublicKey = new Cryptography.RsaKeyParameters(false, modulus, exponent);
-                Cryptography.RsaEngine RsaEngine = new Cryptography.RsaEngine();
+                RsaKeyParameters PublicKey = new RsaKeyParameters(false, modulus, exponent);
+                RsaEngine RsaEngine = new RsaEngine();
                 RsaEngine.Init(true, PublicKey);
                 byte[] dataToEncrypt = Encoding.UTF8.GetBytes(stringToEncrypt);
                 List<byte[]> partitions = new List<byte[]>();
@@ -297,7 +303,7 @@ namespace Veltefen.Tracker
                 foreach (byte[] part in partitions)
                 {
                     byte[] toEncrypt;
-                    Cryptography.PKCSPad PKCSPad = new Cryptography.PKCSPad(1024);
+                    PKCSPad PKCSPad = new PKCSPad(1024);
                     toEncrypt = PKCSPad.PadData(part);
                     byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
                     result = Convert.ToBase64String(encryptedData);
@@ -315,43 +321,43 @@ namespace Veltefen.Tracker
             try
             {
                 //generating the signature for API authentication
-                Cryptography.RsaEngine engine = new Cryptography.RsaEngine();
+                RsaEngine engine = new RsaEngine();
                 string str = App.config.PRKModulus;
                 byte[] data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger modulus = new Cryptography.BigInteger(1, data);
+                BigInteger modulus = new BigInteger(1, data);
                 byte[] ExponentData = { 1, 0, 1 };
-                Cryptography.BigInteger exponent = new Cryptography.BigInteger(1, ExponentData);
+                BigInteger exponent = new BigInteger(1, ExponentData);
 
                 str = App.config.PRKExponent;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateExp = new Cryptography.BigInteger(1, data);
+                BigInteger privateExp = new BigInteger(1, data);
 
                 str = App.config.PRKp;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateP = new Cryptography.BigInteger(1, data);
+                BigInteger privateP = new BigInteger(1, data);
 
                 str = App.config.PRKq;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateQ = new Cryptography.BigInteger(1, data);
+                BigInteger privateQ = new BigInteger(1, data);
 
                 str = App.config.PRKdP;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateDp = new Cryptography.BigInteger(1, data);
+                BigInteger privateDp = new BigInteger(1, data);
 
                 str = App.config.PRKdQ;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateDQ = new Cryptography.BigInteger(1, data);
+                BigInteger privateDQ = new BigInteger(1, data);
 
                 str = App.config.PRKqInv;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateQInv = new Cryptography.BigInteger(1, data);
+                BigInteger privateQInv = new BigInteger(1, data);
 
                 //set keys
-                Cryptography.RsaPrivateCrtKeyParameters privateKey = new Cryptography.RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
+                RsaPrivateCrtKeyParameters privateKey = new RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
                 engine.Init(true, privateKey);
 
                 //Create signature
-                Cryptography.ISigner Signer = Cryptography.SignerUtilities.GetSigner("SHA256withRSA");
+                ISigner Signer = SignerUtilities.GetSigner("SHA256withRSA");
                 Signer.Init(true, privateKey);
 
                 byte[] dataByte = Encoding.UTF8.GetBytes(s);
@@ -372,43 +378,43 @@ namespace Veltefen.Tracker
             try
             {
                 //generating the signature for API authentication
-                Cryptography.RsaEngine engine = new Cryptography.RsaEngine();
+                RsaEngine engine = new RsaEngine();
                 string str = App.config.PRKModulus;
                 byte[] data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger modulus = new Cryptography.BigInteger(1, data);
+                BigInteger modulus = new BigInteger(1, data);
                 byte[] ExponentData = { 1, 0, 1 };
-                Cryptography.BigInteger exponent = new Cryptography.BigInteger(1, ExponentData);
+                BigInteger exponent = new BigInteger(1, ExponentData);
 
                 str = App.config.PRKExponent;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateExp = new Cryptography.BigInteger(1, data);
+                BigInteger privateExp = new BigInteger(1, data);
 
                 str = App.config.PRKp;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateP = new Cryptography.BigInteger(1, data);
+                BigInteger privateP = new BigInteger(1, data);
 
                 str = App.config.PRKq;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateQ = new Cryptography.BigInteger(1, data);
+                BigInteger privateQ = new BigInteger(1, data);
 
                 str = App.config.PRKdP;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateDp = new Cryptography.BigInteger(1, data);
+                BigInteger privateDp = new BigInteger(1, data);
 
                 str = App.config.PRKdQ;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateDQ = new Cryptography.BigInteger(1, data);
+                BigInteger privateDQ = new BigInteger(1, data);
 
                 str = App.config.PRKqInv;
                 data = System.Convert.FromBase64String(str);
-                Cryptography.BigInteger privateQInv = new Cryptography.BigInteger(1, data);
+                BigInteger privateQInv = new BigInteger(1, data);
 
                 //set keys
-                Cryptography.RsaPrivateCrtKeyParameters privateKey = new Cryptography.RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
+                RsaPrivateCrtKeyParameters privateKey = new RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
                 engine.Init(true, privateKey);
 
                 //Create signature
-                Cryptography.ISigner Signer = Cryptography.SignerUtilities.GetSigner("SHA256withRSA");
+                ISigner Signer = SignerUtilities.GetSigner("SHA256withRSA");
                 Signer.Init(true, privateKey);
 
                 Signer.BlockUpdate(s, 0, s.Length);
@@ -427,15 +433,15 @@ namespace Veltefen.Tracker
             {
                 string base64Key = key;
                 byte[] data = System.Convert.FromBase64String(base64Key);
-                Cryptography.BigInteger modulus = new Cryptography.BigInteger(1, data);
+                BigInteger modulus = new BigInteger(1, data);
                 byte[] ExponentData = { 1, 0, 1 };
-                Cryptography.BigInteger exponent = new Cryptography.BigInteger(1, ExponentData);
+                BigInteger exponent = new BigInteger(1, ExponentData);
 
-                Cryptography.RsaKeyParameters key1 = new Cryptography.RsaKeyParameters(false, modulus, exponent);
-                Cryptography.RsaEngine engine = new Cryptography.RsaEngine();
+                RsaKeyParameters key1 = new RsaKeyParameters(false, modulus, exponent);
+                RsaEngine engine = new RsaEngine();
                 engine.Init(false, key1);
 
-                Cryptography.ISigner sign = Cryptography.SignerUtilities.GetSigner("SHA256withRSA");
+                ISigner sign = SignerUtilities.GetSigner("SHA256withRSA");
                 sign.Init(false, key1);
                 byte[] signdata = Encoding.UTF8.GetBytes(verifiedString);
                 sign.BlockUpdate(signdata, 0, signdata.Length);

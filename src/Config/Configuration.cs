@@ -8,6 +8,11 @@ using Veltefen.Tracker.Transmit;
 using System.Threading;
 using System.Net;
 using Veltefen.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.Date;
 using System.Text;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -246,7 +251,7 @@ namespace Veltefen.Tracker.Config
         /// </summary>
         internal static void CollectSysInfoAndSync(object o)
         {
-            if (App.config.MTime < Cryptography.DateTimeUtilities.CurrentUnixMs())
+            if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
             {
                 object SysInfoSyncedObject = new object();
                 using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
@@ -277,7 +282,7 @@ namespace Veltefen.Tracker.Config
         /// </summary>
         internal static void CollectSysInfoAndSyncAfterFlush(object o)
         {
-            if (App.config.MTime < Cryptography.DateTimeUtilities.CurrentUnixMs())
+            if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
             {
                 object SysInfoSyncedObject = new object();
                 using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
@@ -790,7 +795,7 @@ namespace Veltefen.Tracker.Config
                 // prevents calling 'Sync', while the flush not finished.
                 using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
                 {
-                    if (App.config.MTime < Cryptography.DateTimeUtilities.CurrentUnixMs())
+                    if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
                     {
                         SyncMutex.SetAccessControl(App.SecuritySettings);
                         SyncMutex.WaitOne();

@@ -9,6 +9,7 @@ using Microsoft.VisualBasic.Devices;
 using Veltefen.Tracker.Config;
 using Veltefen.Tracker.SystemInfo;
 using Veltefen.Cryptography;
+using Org.BouncyCastle.Utilities.Date;
 
 namespace Veltefen.Tracker.Transmit
 {
