@@ -1099,7 +1099,8 @@ namespace Veltefen.Tracker.Transmit
                     }
 
                     Stream stream = webResponse.GetResponseStream();
-                    StreamReader streamReader = new StreamReader(stream);
+                    // Closing the reader closes the response, so its connection goes back to the pool.
+                    using (StreamReader streamReader = new StreamReader(stream))
                     return streamReader.ReadToEnd().Trim();
 
                 }
@@ -1227,7 +1228,8 @@ namespace Veltefen.Tracker.Transmit
                     if (webResponse.Cookies.Count > 0)
                         cookie = webResponse.Cookies[0];
 
-                    StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
+                    // Closing the reader closes the response, so its connection goes back to the pool.
+                    using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
                     return streamReader.ReadToEnd().Trim();
 
                 }
@@ -1328,7 +1330,8 @@ namespace Veltefen.Tracker.Transmit
                     }
 
                     Stream stream = webResponse.GetResponseStream();
-                    StreamReader streamReader = new StreamReader(stream);
+                    // Closing the reader closes the response, so its connection goes back to the pool.
+                    using (StreamReader streamReader = new StreamReader(stream))
                     return streamReader.ReadToEnd().Trim();
 
                 }
