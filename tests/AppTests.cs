@@ -1,0 +1,172 @@
+using System;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Veltefen.Tracker.Config;
+using Xunit;
+
+namespace Veltefen.Tracker.Tests
+{
+    /// <summary>
+    /// The public calls, through the started library and the call-home stand-in.
+    /// </summary>
+    [Collection("Tracker")]
+    public class AppTests
+    {
+        private readonly TrackerFixture tracker;
+
+        public AppTests(TrackerFixture tracker)
+        {
+            this.tracker = tracker;
+        }
+
+        [Fact]
+        public void StartRegistersWithTheServer()
+        {
+            Assert.Equal(StartStatusEnum.OK, App.StartStatus);
+            Assert.True(App.IsConfigLoaded);
+            Assert.Contains(App.config.ClientID + ":", tracker.ServerFile("clients.txt"));
+            Assert.Contains("<ClientID>" + App.config.ClientID + "</ClientID>", tracker.Read("tbconfig.xml"));
+            Assert.DoesNotContain("PlatformNotSupported", tracker.Read("tbDebug.log"));
+        }
+
+        [Fact]
+        public void FirstSyncSendsSystemInformationAndUploadsTheLog()
+        {
+            string requests = tracker.ServerFile("requests.log");
+            Assert.Contains("****SYSINFO", requests);
+            Assert.Contains("PROCESSORCOUNT:" + Environment.ProcessorCount + "\n", requests);
+            Assert.Matches(new Regex("\nRAM:[1-9][0-9]*\n"), requests);
+            Assert.Contains(":> 0001", tracker.ServerFile("uploads.log"));
+        }
+
+        [Fact]
+        public void EventTrackLogsOnlyWhitelistedEvents()
+        {
+            App.EventTrack("Tests", "Whitelisted", 2.5);
+            App.EventTrack("Tests", "Other", null);
+
+            Assert.True(tracker.Logged("0014 :> Tests|Whitelisted :> 2.5"));
+            Assert.True(TrackerFixture.WaitFor(() => App.config.FeatureList.Exists(f => f.FeatureName == "Tests|Other")));
+            Assert.False(tracker.Logged("Tests|Other"));
+        }
+
+        [Fact]
+        public void ExceptionTrackLogsTheException()
+        {
+            App.ExceptionTrack("TestClass", "TestMethod", new InvalidOperationException("broken"));
+
+            Assert.True(tracker.Logged("0008 :> TestClass :> TestMethod :> broken"));
+        }
+
+        [Fact]
+        public void MessageCheckHandsOutTheServersMessagesInTurn()
+        {
+            string message;
+            MessageType type;
+            Assert.Equal(2, App.MessageCheck(out message, out type));
+            Assert.Equal("First message", message);
+            Assert.Equal(1, (int)type);
+
+            Assert.Equal(1, App.MessageCheck(out message, MessageType.AllMessageType));
+            Assert.Equal("Second message", message);
+
+            Assert.Equal(0, App.MessageCheck(out message, out type));
+        }
+
+        [Fact]
+        public void VersionCheckReportsTheNewerVersion()
+        {
+            string version, friendly, download, changelog;
+            Assert.Equal(VersionCheckReturn.NewerVersionAvailable, App.VersionCheck(out version, out friendly, out download, out changelog));
+            Assert.Equal("2.0.0.0", version);
+            Assert.Equal("2.0", friendly);
+            Assert.Equal(tracker.Url + "/download", download);
+        }
+
+        [Fact]
+        public void KeyCheckAndKeyChangedSendTheKeyAndReadTheRefusal()
+        {
+            TBLicenseInfo check = App.KeyCheck("TEST-KEY-1");
+            TBLicenseInfo change = App.KeyChanged("TEST-KEY-2");
+
+            foreach (TBLicenseInfo info in new[] { check, change })
+            {
+                Assert.Equal(LicenseReturn.OK, info.Status);
+                Assert.Equal(0, info.LicenseWhiteListed);
+                Assert.Equal(1, info.LicenseExpired);
+                Assert.Equal(0, info.LicenseActivated);
+            }
+            Assert.Contains("keycheck key\nTEST-KEY-1\n", tracker.ServerFile("requests.log"));
+            Assert.Contains("keychange key\nTEST-KEY-2\n", tracker.ServerFile("requests.log"));
+        }
+
+        [Fact]
+        public void KeyStatusChangeSavesAndLogsTheFlags()
+        {
+            App.KeyStatusChange(KeyType.Unknown, true, false, false, true);
+
+            Assert.True(tracker.Logged("0100 :> 0,1,1,0,0"));
+            Assert.Contains("<KeyExpired>true</KeyExpired>", tracker.Read("tbconfig.xml"));
+        }
+
+        [Fact]
+        public void SyncWaitsForTheThresholdThenSyncsAndUploads()
+        {
+            int syncs = Regex.Matches(tracker.ServerFile("requests.log"), " sync\n").Count;
+            App.Sync();
+            Thread.Sleep(1500);
+            Assert.Equal(syncs, Regex.Matches(tracker.ServerFile("requests.log"), " sync\n").Count);
+
+            App.EventTrack("Tests", "Whitelisted", 7);
+            Assert.True(tracker.Logged("Tests|Whitelisted :> 7"));
+            App.config.LastSync = DateTime.Now.AddMinutes(-31);
+            Configuration.SaveConfig(App.config);
+            App.Sync();
+
+            Assert.True(TrackerFixture.WaitFor(() => tracker.ServerFile("uploads.log").Contains("Tests|Whitelisted :> 7")));
+            Assert.Equal(syncs + 1, Regex.Matches(tracker.ServerFile("requests.log"), " sync\n").Count);
+        }
+
+        [Fact]
+        public void ConfigChangeStoresTheNewProductDetails()
+        {
+            TBConfig config = new TBConfig();
+            config.URL = tracker.Url;
+            config.FilePath = tracker.Folder;
+            config.ProductID = "tests";
+            config.ProductVersion = "1.1.0.0";
+            App.ConfigChange(config);
+
+            Assert.Equal("1.1.0.0", App.config.ProdVer);
+            Assert.Contains("<ProdVer>1.1.0.0</ProdVer>", tracker.Read("tbconfig.xml"));
+        }
+
+        [Fact]
+        public void PrivacyModeHighDropsMachineDetails()
+        {
+            App.SetPrivacyMode(TBPrivacyMode.High);
+            Assert.Equal(TBPrivacyMode.High, App.GetPrivacyMode());
+            string mac = Machine.GetMacAddresses()[0];
+            Assert.DoesNotContain(mac, tracker.Read("tbinfo.xml"));
+
+            App.SetPrivacyMode(TBPrivacyMode.Off);
+            Assert.Equal(TBPrivacyMode.Full, App.GetPrivacyMode());
+            Assert.Contains(mac, tracker.Read("tbinfo.xml"));
+        }
+
+        [Fact]
+        public void ConnectionCheckReachesOnlyALiveServer()
+        {
+            Assert.Equal(ConnectionReturn.ConnectionOK, App.ConnectionCheck(tracker.Url));
+            Assert.Equal(ConnectionReturn.ConnectionError, App.ConnectionCheck("http://127.0.0.1:1"));
+        }
+
+        [Fact]
+        public void StopLogsTheStopAndUploads()
+        {
+            App.Stop(true);
+
+            Assert.True(TrackerFixture.WaitFor(() => tracker.ServerFile("uploads.log").Contains(":> 0002")));
+        }
+    }
+}
