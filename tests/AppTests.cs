@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Veltefen.Tracker.Config;
+using Veltefen.Tracker.SystemInfo;
 using Xunit;
 
 namespace Veltefen.Tracker.Tests
@@ -146,12 +147,16 @@ namespace Veltefen.Tracker.Tests
         {
             App.SetPrivacyMode(TBPrivacyMode.High);
             Assert.Equal(TBPrivacyMode.High, App.GetPrivacyMode());
-            string mac = Machine.GetMacAddresses()[0];
-            Assert.DoesNotContain(mac, tracker.Read("tbinfo.xml"));
+            Assert.Empty(StoredSysInfo().MACAddress);
 
             App.SetPrivacyMode(TBPrivacyMode.Off);
             Assert.Equal(TBPrivacyMode.Full, App.GetPrivacyMode());
-            Assert.Contains(mac, tracker.Read("tbinfo.xml"));
+            Assert.Equal(Machine.GetMacAddresses(), StoredSysInfo().MACAddress);
+        }
+
+        private SysInfoObj StoredSysInfo()
+        {
+            return (SysInfoObj)Common.DeserializeObject(typeof(SysInfoObj), tracker.Folder + "tbinfo.xml");
         }
 
         [Fact]
