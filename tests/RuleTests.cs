@@ -59,6 +59,9 @@ namespace Veltefen.Tracker.Tests
         {
             SysInfoObj sysInfo = null;
             App.config.LastSystemInfoCheck = DateTime.Now;
+            // Hands on what an earlier privacy mode change left for the next sync.
+            SysInfo.CheckSystemInformation(ref sysInfo);
+            sysInfo = null;
             SysInfo.CheckSystemInformation(ref sysInfo);
             Assert.Null(sysInfo);
 

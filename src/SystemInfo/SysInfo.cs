@@ -60,7 +60,7 @@ namespace Veltefen.Tracker.SystemInfo
     class SysInfo
     {
         /// <summary>
-        /// Collected after a privacy mode change, handed to the next sync.
+        /// Collected for a new registration or after a privacy mode change, handed to the next sync.
         /// </summary>
         private static SysInfoObj pendingSysInfo;
 
@@ -70,8 +70,8 @@ namespace Veltefen.Tracker.SystemInfo
         }
 
         /// <summary>
-        /// For a new registration: the stored details belong to the old one, so they are dropped
-        /// and the first sync sends the details again.
+        /// For a new registration: the stored details belong to the old one, so they are dropped,
+        /// and the first sync sends and keeps these.
         /// </summary>
         public static SysInfoObj GetSystemInformationForNewReg()
         {
@@ -83,7 +83,8 @@ namespace Veltefen.Tracker.SystemInfo
             {
                 FileHandler.LogError("GetSystemInformationForNewReg", ex.Message);
             }
-            return GetSystemInformation();
+            pendingSysInfo = GetSystemInformation();
+            return pendingSysInfo;
         }
 
         /// <summary>
@@ -174,25 +175,30 @@ namespace Veltefen.Tracker.SystemInfo
         /// <summary>
         /// Before a sync: once SystemInfoCheckTimeThreshold hours have passed, collects the details
         /// and, when they differ from tbinfo.xml, hands them back for the SYSINFO block, keeps them
-        /// and refreshes the fingerprint. sysInfo stays null when nothing is to be sent.
+        /// and refreshes the fingerprint; details collected beforehand are sent without waiting.
+        /// sysInfo stays null when nothing is to be sent.
         /// </summary>
         public static void CheckSystemInformation(ref SysInfoObj sysInfo)
         {
             try
             {
-                if (pendingSysInfo != null)
+                // What a new registration or a privacy mode change collected is sent as it is.
+                SysInfoObj current = pendingSysInfo;
+                pendingSysInfo = null;
+                if (current == null)
                 {
-                    sysInfo = pendingSysInfo;
-                    pendingSysInfo = null;
-                    return;
+                    if ((DateTime.Now - App.config.LastSystemInfoCheck).TotalHours < App.config.SystemInfoCheckTimeThreshold)
+                    {
+                        return;
+                    }
+                    current = GetSystemInformation();
+                    SysInfoObj stored = File.Exists(SysInfoFile) ? (SysInfoObj)Common.DeserializeObject(typeof(SysInfoObj), SysInfoFile) : null;
+                    if (stored != null && ToXml(stored) == ToXml(current))
+                    {
+                        current = null;
+                    }
                 }
-                if ((DateTime.Now - App.config.LastSystemInfoCheck).TotalHours < App.config.SystemInfoCheckTimeThreshold)
-                {
-                    return;
-                }
-                SysInfoObj current = GetSystemInformation();
-                SysInfoObj stored = File.Exists(SysInfoFile) ? (SysInfoObj)Common.DeserializeObject(typeof(SysInfoObj), SysInfoFile) : null;
-                if (stored == null || ToXml(stored) != ToXml(current))
+                if (current != null)
                 {
                     sysInfo = current;
                     Common.SerializeObject(current, typeof(SysInfoObj), SysInfoFile);
@@ -209,7 +215,7 @@ namespace Veltefen.Tracker.SystemInfo
         /// <summary>
         /// The stored details were collected under the old privacy mode: they are collected again
         /// as the new mode allows (fullDetails false drops those that identify the machine), kept,
-        /// and sent by the next sync.
+        /// and sent by the next sync, which also refreshes the fingerprint from them.
         /// </summary>
         public static void UpdateSysInfoOnPrivacyModeChange(bool fullDetails)
         {
@@ -217,7 +223,6 @@ namespace Veltefen.Tracker.SystemInfo
             {
                 SysInfoObj obj = GetSystemInformation(fullDetails);
                 Common.SerializeObject(obj, typeof(SysInfoObj), SysInfoFile);
-                Configuration.UpdateFingerPrint(obj);
                 pendingSysInfo = obj;
             }
             catch (Exception ex)
