@@ -14,7 +14,7 @@ namespace Veltefen.Tracker
     public class TBConfig : ITBConfig
     {
         public string FilePath { get; set; } = string.Empty;
-        public string BuildKey { get; set; } = string.Empty;
+        public string BuildKey { get; set; }
         public bool MultiSessionEnabled { get; set; }
         public string ProductID { get; set; } = string.Empty;
         public string ProductVersion { get; set; } = string.Empty;

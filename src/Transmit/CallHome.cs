@@ -584,7 +584,7 @@ namespace Veltefen.Tracker.Transmit
                                     long minToMute = 0;
                                     if (Int64.TryParse(kvp[1], out minToMute))
                                     {
-                                        App.config.MTime = DateTimeUtilities.CurrentUnixMs() + (minToMute * 60);
+                                        App.config.MTime = DateTimeUtilities.CurrentUnixMs() + (minToMute * 60 * 1000);
                                     }
                                     break;
                                 default:
@@ -682,7 +682,7 @@ namespace Veltefen.Tracker.Transmit
                                     long minToMute = 0;
                                     if (Int64.TryParse(kvp[1], out minToMute))
                                     {
-                                        App.config.MTime = DateTimeUtilities.CurrentUnixMs() + (minToMute * 60);
+                                        App.config.MTime = DateTimeUtilities.CurrentUnixMs() + (minToMute * 60 * 1000);
                                     }
                                     break;
                                 default:
