@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Veltefen.Tracker.Config;
@@ -49,6 +50,40 @@ namespace Veltefen.Tracker.Tests
             Assert.True(tracker.Logged("0014 :> Tests|Whitelisted :> 2.5"));
             Assert.True(TrackerFixture.WaitFor(() => App.config.FeatureList.Exists(f => f.FeatureName == "Tests|Other")));
             Assert.False(tracker.Logged("Tests|Other"));
+        }
+
+        [Fact]
+        public void SessionsLogTheirEventsUnderTheirIds()
+        {
+            // The fixture started in single-session mode; Start makes this table only for
+            // multi-session mode.
+            App.sessionsInfoDic = new Dictionary<string, SessionInfo>();
+            tracker.Config.MultiSessionEnabled = true;
+            try
+            {
+                App.SessionStart("session-a");
+                App.SessionStart("session-b");
+                Assert.True(tracker.Logged("0012 :> session-a "));
+                Assert.True(tracker.Logged("0012 :> session-b "));
+
+                App.EventTrack("Tests", "Whitelisted", 4, "session-a");
+                Assert.True(LoggedUnder("session-a", "0014 :> Tests|Whitelisted :> 4 "));
+
+                App.SessionStop("session-a");
+                App.SessionStop("session-b");
+                Assert.True(LoggedUnder("session-a", "0013"));
+                Assert.True(LoggedUnder("session-b", "0013"));
+            }
+            finally
+            {
+                tracker.Config.MultiSessionEnabled = false;
+            }
+        }
+
+        private bool LoggedUnder(string sessionID, string evnt)
+        {
+            Regex line = new Regex(" :> " + sessionID + " :> [0-9]+ :> " + Regex.Escape(evnt));
+            return TrackerFixture.WaitFor(() => line.IsMatch(tracker.Read("tblog.log") + tracker.ServerFile("uploads.log")));
         }
 
         [Fact]
@@ -140,6 +175,7 @@ namespace Veltefen.Tracker.Tests
 
             Assert.Equal("1.1.0.0", App.config.ProdVer);
             Assert.Contains("<ProdVer>1.1.0.0</ProdVer>", tracker.Read("tbconfig.xml"));
+            Assert.Equal(tracker.Config.BuildKey, App.config.BuildKey);
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace Veltefen.Tracker.Tests
         public readonly string Url;
         public readonly string ServerData;
         public readonly string Folder;
+        public readonly TBConfig Config = new TBConfig();
         private readonly Process server;
 
         public TrackerFixture()
@@ -48,12 +49,11 @@ namespace Veltefen.Tracker.Tests
             server = Process.Start(start);
             server.StandardOutput.ReadLine();
 
-            TBConfig config = new TBConfig();
-            config.URL = Url;
-            config.FilePath = Folder;
-            config.ProductID = "tests";
-            config.ProductVersion = "1.0.0.0";
-            App.Start(config);
+            Config.URL = Url;
+            Config.FilePath = Folder;
+            Config.ProductID = "tests";
+            Config.ProductVersion = "1.0.0.0";
+            App.Start(Config);
             WaitFor(() => App.StartStatus != StartStatusEnum.Loading);
             // The first sync uploads the log that Start began.
             WaitFor(() => File.Exists(Path.Combine(ServerData, "uploads.log")));
