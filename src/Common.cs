@@ -182,7 +182,7 @@ namespace Veltefen.Tracker
 
                 foreach (string partition in partitions)
                 {
-                    byte[] byteStr = Encoding.ASCII.GetBytes(partition);
+                    byte[] byteStr = Encoding.UTF8.GetBytes(partition);
                     byte[] encryptedData = rsa.Encrypt(byteStr, false);
                     result += Convert.ToBase64String(encryptedData);
                 }
@@ -249,7 +249,7 @@ namespace Veltefen.Tracker
                     PKCSPad PKCSPad = new PKCSPad(1024);
                     toEncrypt = PKCSPad.PadData(part);
                     byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
-                    result = Convert.ToBase64String(encryptedData);
+                    result += Convert.ToBase64String(encryptedData);
                 }
             }
             catch (Exception ex)
@@ -306,7 +306,7 @@ namespace Veltefen.Tracker
                     PKCSPad PKCSPad = new PKCSPad(1024);
                     toEncrypt = PKCSPad.PadData(part);
                     byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
-                    result = Convert.ToBase64String(encryptedData);
+                    result += Convert.ToBase64String(encryptedData);
                 }
             }
             catch (Exception ex)
@@ -363,13 +363,13 @@ namespace Veltefen.Tracker
                 byte[] dataByte = Encoding.UTF8.GetBytes(s);
                 Signer.BlockUpdate(dataByte, 0, dataByte.Length);
                 byte[] sign = Signer.GenerateSignature();
-                s = Convert.ToBase64String(sign);
+                return Convert.ToBase64String(sign);
             }
             catch (Exception ex)
             {
                 FileHandler.LogError("CreateSignature(string s)", ex.Message);
             }
-            return s;
+            return String.Empty;
         }
 
         public static string CreateSignature(byte[] s)
@@ -424,7 +424,7 @@ namespace Veltefen.Tracker
             {
                 FileHandler.LogError("CreateSignature(byte[] s)", ex.Message);
             }
-            return Convert.ToBase64String(result);
+            return result == null ? String.Empty : Convert.ToBase64String(result);
         }
 
         public static bool VerifySignature(string stringToVerify, string verifiedString, string key)

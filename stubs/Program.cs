@@ -136,7 +136,8 @@ static class Program
         switch (rtype)
         {
             case "sync":
-                StringBuilder answer = new StringBuilder(Setting("uploadlog") == "1" ? baseUrl + "/upload" : "null");
+                // uploadlog: 1 answers the upload URL, 0 "null", another value (NOLOG, PURGELOG) as it is.
+                StringBuilder answer = new StringBuilder(Setting("uploadlog") == "1" ? baseUrl + "/upload" : Setting("uploadlog") == "0" ? "null" : Setting("uploadlog"));
                 answer.Append("\n\n****CONFIG\n" + ConfigLines());
                 if (Setting("reachout") != null && reqdata.Contains("SendReachOut:1"))
                 {
@@ -166,7 +167,7 @@ static class Program
 
             case "keycheck":
             case "keychange":
-                string key = Encoding.UTF8.GetString(serverKey.Decrypt(Convert.FromBase64String(reqdata), RSAEncryptionPadding.Pkcs1));
+                string key = Encoding.UTF8.GetString(Decrypt(reqdata));
                 Record(clientId, rtype + " key", key);
                 // A licence server stand-in refuses every key: not whitelisted, expired, not
                 // blacklisted, not activated.
@@ -311,7 +312,7 @@ static class Program
     {
         try
         {
-            byte[] plain = serverKey.Decrypt(Convert.FromBase64String(pencode), RSAEncryptionPadding.Pkcs1);
+            byte[] plain = Decrypt(pencode);
             byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(text));
             return plain.Length >= hash.Length && plain.Skip(plain.Length - hash.Length).SequenceEqual(hash);
         }
@@ -319,6 +320,15 @@ static class Program
         {
             return false;
         }
+    }
+
+    // The client encrypts its text in pieces of up to 100 bytes (Common.EncryptString) and joins
+    // the base64 of the 128-byte blocks, 172 characters each.
+    static byte[] Decrypt(string blocks)
+    {
+        return Enumerable.Range(0, blocks.Length / 172)
+            .SelectMany(i => serverKey.Decrypt(Convert.FromBase64String(blocks.Substring(i * 172, 172)), RSAEncryptionPadding.Pkcs1))
+            .ToArray();
     }
 
     static void Record(string clientId, string rtype, string reqdata)

@@ -22,6 +22,11 @@ namespace Veltefen.Tracker.Transmit
             try
             {
                 Cookie cookie = null;
+                List<Feature> unsentFeatures;
+                lock (App.FTListLocker)
+                {
+                    unsentFeatures = App.config.FeatureList.FindAll(ft => !ft.Sent);
+                }
                 string resp1 = DoCallHome(App.config.CallHomeUrl, "sync", FormExtraData(obj, isClosing, true), out cookie);
                 bool sendLogFile = false;
                 bool authorizedSignature = false;
@@ -33,6 +38,16 @@ namespace Veltefen.Tracker.Transmit
                     sendLogFile = true;
                 }
 
+                if (resp1 == null || resp1.Equals("CONNERROR"))
+                {
+                    // FormExtraData marked these features sent, but the request never reached the
+                    // server: they go with the next sync.
+                    foreach (Feature ft in unsentFeatures)
+                    {
+                        ft.Sent = false;
+                    }
+                    Configuration.SaveConfig(App.config);
+                }
                 if (resp1 == null)
                 {
                     return false;
@@ -160,7 +175,8 @@ namespace Veltefen.Tracker.Transmit
             TBLicenseInfo licenseInfo = new TBLicenseInfo();
 
 
-            if (response.Equals("CONNERROR"))
+            // HttpPost answers null when the response could not be read.
+            if (response == null || response.Equals("CONNERROR"))
             {
                 licenseInfo.CallStatus = -2;
                 licenseInfo.Status = LicenseReturn.ConnectionError;
@@ -219,7 +235,7 @@ namespace Veltefen.Tracker.Transmit
         {
             TBLicenseInfo licenseInfo = new TBLicenseInfo();
             String response = DoCallHome(App.config.CallHomeUrl, "keycheck", EncryptKeyForReqData(key));
-            if (response.Equals("CONNERROR"))
+            if (response == null || response.Equals("CONNERROR"))
             {
                 licenseInfo.CallStatus = -2;
                 licenseInfo.Status = LicenseReturn.ConnectionError;
@@ -431,7 +447,7 @@ namespace Veltefen.Tracker.Transmit
             stopSecondReq = !verifiedMac;
             string responseType = response.Substring(0, response.IndexOf("\n"));
             if (!responseType.Equals("null"))
-                response.Remove(0, response.IndexOf("\n"));
+                response = response.Remove(0, response.IndexOf("\n"));
             else
                 hasConfig = true;
 
@@ -479,7 +495,8 @@ namespace Veltefen.Tracker.Transmit
                         ParseReachOutResponse(config);
 
                 }
-                if (hasConfig)
+                // A config block without logseq must not undo a NOLOG or PURGELOG.
+                if (hasConfig || deleteLog)
                     stopSecondReq = true;
 
                 return responseType;
@@ -1160,7 +1177,7 @@ namespace Veltefen.Tracker.Transmit
 
         public static string HttpPost(string uri, string parameters, out Cookie cookie)
         {
-            cookie = new Cookie();
+            cookie = null;
 
             if (App.config != null)
             {
