@@ -78,14 +78,14 @@ namespace Veltefen.Tracker
                 var bufferLength = 2048;
                 var buffer = new byte[bufferLength];
                 Stream file = null;
-                // If the file cannot be opened, the buffer stays all zero and the header parsing
-                // below runs on that zero buffer.
+                // If the file cannot be opened, the default date is returned.
                 try {
                     file = new FileStream(sLocation, FileMode.Open, FileAccess.Read);
                     file.Read(buffer, 0, bufferLength);
                 }
                 catch (Exception errGetStream) {
                     FileHandler.LogError("RetrieveLinkerTimestamp Get File Stream", errGetStream.Message);
+                    return dtBuild;
                 }
                 finally{
                     if (file != null) {
@@ -257,75 +257,79 @@ namespace Veltefen.Tracker
                     // sessions can open and wait on the same Global mutex.
                     configMutex.SetAccessControl(SecuritySettings);
                     configMutex.WaitOne(); //acquire lock
-
-                    var logPath = string.Empty;
-
-                    // A direct cast: any ITBConfig that is not a TBConfig throws
-                    // InvalidCastException here, and the outer catch reports it as GenericError.
-                    if (((TBConfig)configObj).FilePath.Equals(String.Empty))
-                        logPath = @"tbDebug.log";
-                    else
-                        logPath = ((TBConfig)configObj).FilePath + @"tbDebug.log";
-
-                    // A separate mutex guards the debug log, so the append probe does not collide
-                    // with another process that is writing to the same log.
-                    using (var debugMutex = new Mutex(false, @"Global\VeltefenDebugMutex" + HashedFilePath)) {
-                        debugMutex.SetAccessControl(SecuritySettings);
-                        debugMutex.WaitOne(); //acquire lock
-
-                        try {
-                            //attempt to open file for APPEND
-                            File.AppendText(logPath).Dispose();
-                        }
-                        catch (IOException) {
-                            // This return leaves both mutexes held. The using blocks dispose the
-                            // handles without calling ReleaseMutex, so waiters in other processes
-                            // see an abandoned mutex.
-                            startStatus = StartStatusEnum.PathInaccessible;
-                            return;
-                        }
-                        catch (UnauthorizedAccessException) {
-                            startStatus = StartStatusEnum.PathInaccessible;
-                            return;
-                        }
-
-                        debugMutex.ReleaseMutex(); //release lock
-                    }
-
-                    // Only the first Start in this process loads configuration and registers the
-                    // power handler. A later call leaves the loaded config in place and just
-                    // reports OK.
-                    if (config == null)
+                    try
                     {
-                        // The build timestamp becomes BuildKey. Format "s" yields 19 characters,
-                        // such as "2010-05-01T12:00:00", and the loop pads it with '0' characters
-                        // to 24.
-                        var buildTimestamp = RetrieveLinkerTimestamp();
-                        var formattedTimestamp = buildTimestamp.ToString("s");
+                        var logPath = string.Empty;
 
-                        // Appending the int 0 concatenates the character "0", so the length grows
-                        // by one on each pass and the loop ends at exactly 24.
-                        while (formattedTimestamp.Length < 24)
-                            formattedTimestamp += 0;
+                        // A direct cast: any ITBConfig that is not a TBConfig throws
+                        // InvalidCastException here, and the outer catch reports it as GenericError
+                        // once the finally below has released the config mutex.
+                        if (((TBConfig)configObj).FilePath.Equals(String.Empty))
+                            logPath = @"tbDebug.log";
+                        else
+                            logPath = ((TBConfig)configObj).FilePath + @"tbDebug.log";
 
-                        tbc = (TBConfig)configObj;
-                        tbc.BuildKey = formattedTimestamp;
+                        // A separate mutex guards the debug log, so the append probe does not collide
+                        // with another process that is writing to the same log.
+                        using (var debugMutex = new Mutex(false, @"Global\VeltefenDebugMutex" + HashedFilePath)) {
+                            debugMutex.SetAccessControl(SecuritySettings);
+                            debugMutex.WaitOne(); //acquire lock
 
-                        // Configuration loads on a pool thread, so the config mutex is released
-                        // before loading finishes. Other entry points therefore also wait on the
-                        // start mutex and check for a null config.
-                        ThreadPool.QueueUserWorkItem(Config.Configuration.LoadConfig, tbc);
-                        // Registered once per process, under the same guard as the config load, so
-                        // suspend and resume events are not logged twice.
-                        SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(suspendHandler);
+                            try {
+                                //attempt to open file for APPEND
+                                File.AppendText(logPath).Dispose();
+                            }
+                            catch (IOException) {
+                                // Both mutexes are released by the finally blocks on the way out.
+                                startStatus = StartStatusEnum.PathInaccessible;
+                                return;
+                            }
+                            catch (UnauthorizedAccessException) {
+                                startStatus = StartStatusEnum.PathInaccessible;
+                                return;
+                            }
+                            finally {
+                                debugMutex.ReleaseMutex(); //release lock
+                            }
+                        }
+
+                        // Only the first Start in this process loads configuration and registers the
+                        // power handler. A later call leaves the loaded config in place and just
+                        // reports OK.
+                        if (config == null)
+                        {
+                            // The build timestamp becomes BuildKey. Format "s" yields 19 characters,
+                            // such as "2010-05-01T12:00:00", and the loop pads it with '0' characters
+                            // to 24.
+                            var buildTimestamp = RetrieveLinkerTimestamp();
+                            var formattedTimestamp = buildTimestamp.ToString("s");
+
+                            // Appending the int 0 concatenates the character "0", so the length grows
+                            // by one on each pass and the loop ends at exactly 24.
+                            while (formattedTimestamp.Length < 24)
+                                formattedTimestamp += 0;
+
+                            tbc = (TBConfig)configObj;
+                            tbc.BuildKey = formattedTimestamp;
+
+                            // Configuration loads on a pool thread, so the config mutex is released
+                            // before loading finishes. Other entry points therefore also wait on the
+                            // start mutex and check for a null config.
+                            ThreadPool.QueueUserWorkItem(Config.Configuration.LoadConfig, tbc);
+                            // Registered once per process, under the same guard as the config load, so
+                            // suspend and resume events are not logged twice.
+                            SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(suspendHandler);
+                        }
+                        else {
+                            // startStatus is set to OK only in this branch. On the first call it stays
+                            // Loading here, and any further change happens outside this method.
+                            startStatus = StartStatusEnum.OK;
+                        }
                     }
-                    else {
-                        // startStatus is set to OK only in this branch. On the first call it stays
-                        // Loading here, and any further change happens outside this method.
-                        startStatus = StartStatusEnum.OK;
+                    finally
+                    {
+                        configMutex.ReleaseMutex(); //release lock
                     }
-
-                    configMutex.ReleaseMutex(); //release lock
                     // The timer starts even when the config load is still pending, because
                     // TimerTick checks autoSyncRunning and tbc itself.
                     StartTimer();
@@ -351,16 +355,13 @@ namespace Veltefen.Tracker
         {
             try
             {
-                // Throws ArgumentNullException if Start never created the timer, or if a previous
-                // Stop set it to null. The outer catch only logs that.
-                lock (timer)
+                // The timer is null if Start never created it, or if a previous Stop dropped it.
+                if (timer != null)
                 {
-                    // The timer is only halted when auto sync is running. Otherwise it keeps
-                    // ticking every 15 minutes after Stop.
-                    if (autoSyncRunning)
+                    lock (timer)
                     {
                         // Disables further ticks before the reference is dropped. The timer itself
-                        // is never disposed here.
+                        // is never disposed here; a later Start creates a new one.
                         timer.Change(Timeout.Infinite, Timeout.Infinite);
                         timer = null;
                         StopAutoSync();
@@ -397,10 +398,11 @@ namespace Veltefen.Tracker
                             {
                                 // In multi-session mode each session is stopped through
                                 // SessionStop, so no single-session stop event is logged here.
+                                // Logged on this thread, so the final sync below uploads them.
                                 if (!tbc.MultiSessionEnabled) {
-                                    ThreadPool.QueueUserWorkItem(FileHandler.LogEvent, new CustomEvent("Session Stop :> 0013"));
+                                    FileHandler.LogEvent(new CustomEvent("Session Stop :> 0013"));
                                 }
-                                ThreadPool.QueueUserWorkItem(FileHandler.LogEvent, new CustomEvent("App Stop :> 0002"));
+                                FileHandler.LogEvent(new CustomEvent("App Stop :> 0002"));
                                 using (var configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + HashedFilePath)) {
                                     configMutex.SetAccessControl(SecuritySettings);
                                     configMutex.WaitOne(); //acquire lock
@@ -1194,23 +1196,23 @@ namespace Veltefen.Tracker
                             if (className.Length > 50)
                             {
                                 className = className.Substring(0, 50);
-
-                                //dangerous characters
-                                className = className.Replace("\n", "  ");
-                                // Backslashes are doubled before '>' is escaped, so the
-                                // backslashes added for '>' are not doubled again.
-                                className = className.Replace("\\", "\\\\");
-                                className = className.Replace(">", "\\>");
                             }
+
+                            //dangerous characters
+                            className = className.Replace("\n", "  ");
+                            // Backslashes are doubled before '>' is escaped, so the
+                            // backslashes added for '>' are not doubled again.
+                            className = className.Replace("\\", "\\\\");
+                            className = className.Replace(">", "\\>");
                             if (methodName.Length > 50)
                             {
                                 methodName = methodName.Substring(0, 50);
-
-                                //dangerous characters
-                                methodName = methodName.Replace("\n", "  ");
-                                methodName = methodName.Replace("\\", "\\\\");
-                                methodName = methodName.Replace(">", "\\>");
                             }
+
+                            //dangerous characters
+                            methodName = methodName.Replace("\n", "  ");
+                            methodName = methodName.Replace("\\", "\\\\");
+                            methodName = methodName.Replace(">", "\\>");
 
                             // The message is always escaped. A ":> " sequence in the text cannot
                             // then read as a field separator, because its '>' becomes "\>".
@@ -1311,14 +1313,13 @@ namespace Veltefen.Tracker
 
         public static void SessionStart(String sessionID)
         {
-           // Throws NullReferenceException before the try if Start has not stored tbc, and this
-           // check sits outside the try, so the exception reaches the caller.
-           if(!tbc.MultiSessionEnabled){
-                FileHandler.LogError("App.SessionStart was called but MultiSessionEnabled was set to false. This function is only available for applications supporting multiple sessions.");
-                return;
-           }
-           try
+            try
             {
+                // tbc is null until Start has stored it; the catch below logs that.
+                if (!tbc.MultiSessionEnabled) {
+                    FileHandler.LogError("App.SessionStart was called but MultiSessionEnabled was set to false. This function is only available for applications supporting multiple sessions.");
+                    return;
+                }
                 using (var startMutex = new Mutex(false, @"Global\VeltefenStartMutex" + HashedFilePath)) {
                     startMutex.SetAccessControl(SecuritySettings);
                     startMutex.WaitOne(); //acquire lock
@@ -1348,13 +1349,13 @@ namespace Veltefen.Tracker
         
         public static void SessionStop(String sessionID)
         {
-            if (!tbc.MultiSessionEnabled)
-            {
-                FileHandler.LogError("App.SessionStop was called but MultiSessionEnabled was set to false. This function is only available for applications supporting multiple sessions.");
-                return;
-            }
             try
             {
+                if (!tbc.MultiSessionEnabled)
+                {
+                    FileHandler.LogError("App.SessionStop was called but MultiSessionEnabled was set to false. This function is only available for applications supporting multiple sessions.");
+                    return;
+                }
                 using (var startMutex = new Mutex(false, @"Global\VeltefenStartMutex" + HashedFilePath)) {
                     startMutex.SetAccessControl(SecuritySettings);
                     startMutex.WaitOne(); //acquire lock
@@ -1367,8 +1368,8 @@ namespace Veltefen.Tracker
                     if (config != null)
                     {
 
-                        // The session is not removed from sessionsInfoDic, so later suspend and
-                        // resume events still include it.
+                        // FileHandler.LogEvent removes the session from sessionsInfoDic when it
+                        // logs this 0013.
                         ThreadPool.QueueUserWorkItem(FileHandler.LogEvent, new CustomEvent("Session Stop :> 0013", sessionID));
                         
                     }

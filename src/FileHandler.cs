@@ -320,31 +320,37 @@ namespace Veltefen.Tracker
                 using (Mutex m = new Mutex(false, "Global\\VeltefenDebugMutex" + App.HashedFilePath))
                 {
                     m.SetAccessControl(App.SecuritySettings);
-                    // The mutex is released only on the success path; after an exception the wait
-                    // handle is closed while still owned, and the OS treats it as abandoned.
                     m.WaitOne();
-
-                    if (!File.Exists(tbDebugFile))
+                    try
                     {
-                        using (FileStream fs = File.Create(tbDebugFile))
+                        if (!File.Exists(tbDebugFile))
                         {
+                            using (FileStream fs = File.Create(tbDebugFile))
+                            {
+                            }
                         }
+
+                        sw = new System.IO.StreamWriter(tbDebugFile, true);
+
+                        string sessionID = "NA";
+
+                        if (App.config != null)
+                        {
+                            sessionID = App.config.SessionID;
+                        }
+
+                        string logEntry = string.Format("{0} :> {1} :> Erro: {2} ", DateTime.Now.ToString("s"), sessionID, errorText);
+
+                        sw.WriteLine(logEntry);
+                        // Closed while the lock is held, so the entry is on disk before the next
+                        // writer opens the file.
+                        sw.Close();
                     }
-
-                    sw = new System.IO.StreamWriter(tbDebugFile, true);
-
-                    string sessionID = "NA";
-
-                    if (App.config != null)
+                    finally
                     {
-                        sessionID = App.config.SessionID;
+                        // Released on failure too, so other writers do not wait forever.
+                        m.ReleaseMutex();
                     }
-
-                    string logEntry = string.Format("{0} :> {1} :> Erro: {2} ", DateTime.Now.ToString("s"), sessionID, errorText);
-
-                    sw.WriteLine(logEntry);
-
-                    m.ReleaseMutex();
                 }
             }
             catch
@@ -384,29 +390,34 @@ namespace Veltefen.Tracker
                 {
                     m.SetAccessControl(App.SecuritySettings);
                     m.WaitOne();
-
-                    if (!File.Exists(tbDebugFile))
+                    try
                     {
-                        using (FileStream fs = File.Create(tbDebugFile))
+                        if (!File.Exists(tbDebugFile))
                         {
+                            using (FileStream fs = File.Create(tbDebugFile))
+                            {
+                            }
                         }
+
+                        sw = new System.IO.StreamWriter(tbDebugFile, true);
+
+                        string sessionID = "NA";
+
+                        if (App.config != null)
+                        {
+                            sessionID = App.config.SessionID;
+                        }
+
+                        string logEntry = string.Format("{0} :> {1} :> Method: {2} :> Error Message: {3}",
+                                                        DateTime.Now.ToString("s"), sessionID, method, errMsg);
+
+                        sw.WriteLine(logEntry);
+                        sw.Close();
                     }
-
-                    sw = new System.IO.StreamWriter(tbDebugFile, true);
-
-                    string sessionID = "NA";
-
-                    if (App.config != null)
+                    finally
                     {
-                        sessionID = App.config.SessionID;
+                        m.ReleaseMutex();
                     }
-
-                    string logEntry = string.Format("{0} :> {1} :> Method: {2} :> Error Message: {3}",
-                                                    DateTime.Now.ToString("s"), sessionID, method, errMsg);
-
-                    sw.WriteLine(logEntry);
-
-                    m.ReleaseMutex();
                 }
             }
             catch
@@ -757,10 +768,10 @@ namespace Veltefen.Tracker
                                 // skipped.
                                 if (splittedLine.Length >= 4)
                                 {
-                                    // Codes 0017, 0018, 0001 and 0002 are ignored, so they affect
-                                    // neither the count nor the time.
+                                    // Codes 0017, 0018, 0001 and 0002 and the 9001 size marker, whose
+                                    // third field is text, affect neither the count nor the time.
                                     if (splittedLine[3] != "0017" && splittedLine[3] != "0018" &&
-                                        splittedLine[3] != "0001" && splittedLine[3] != "0002")
+                                        splittedLine[3] != "0001" && splittedLine[3] != "0002" && splittedLine[3] != "9001")
                                     {
                                         if (dic.ContainsKey(splittedLine[1]))
                                         {
@@ -1012,26 +1023,34 @@ namespace Veltefen.Tracker
                     {
                         m.SetAccessControl(App.SecuritySettings);
                         m.WaitOne();
-
-                        if (File.Exists(tbSysInfoFile))
+                        try
                         {
-                            File.Delete(tbSysInfoFile);
+                            if (File.Exists(tbSysInfoFile))
+                            {
+                                File.Delete(tbSysInfoFile);
+                            }
                         }
-
-                        m.ReleaseMutex();
+                        finally
+                        {
+                            m.ReleaseMutex();
+                        }
                     }
 
                     using (Mutex m = new Mutex(false, "Global\\VeltefenConfigMutex" + App.HashedFilePath))
                     {
                         m.SetAccessControl(App.SecuritySettings);
                         m.WaitOne();
-
-                        if (File.Exists(tbConfigFile))
+                        try
                         {
-                            File.Delete(tbConfigFile);
+                            if (File.Exists(tbConfigFile))
+                            {
+                                File.Delete(tbConfigFile);
+                            }
                         }
-
-                        m.ReleaseMutex();
+                        finally
+                        {
+                            m.ReleaseMutex();
+                        }
                     }
                 }
             }

@@ -626,8 +626,7 @@ namespace Veltefen.Tracker
 
         /// <summary>
         /// Layout seen by a 64-bit process: the mask slot takes 8 bytes, so Relationship sits at 8
-        /// and the union at 12. Only the low 32 bits of the mask are read. Marshal.SizeOf rounds
-        /// the size to 32.
+        /// and the union, aligned to 8 bytes, at 16. Only the low 32 bits of the mask are read.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
         struct SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64 // 32 bytes exactly
@@ -637,20 +636,20 @@ namespace Veltefen.Tracker
             [FieldOffset(8)]
             [MarshalAs(UnmanagedType.U4)]
             public RelationProcessorCore Relationship;
-            [FieldOffset(12)]
+            [FieldOffset(16)]
             public Byte Flags;
             /// <summary>
             /// Flags, Cache, NodeNumber and Reserved1 overlay one union; which member holds meaning
             /// depends on Relationship.
             /// </summary>
-            [FieldOffset(12)]
+            [FieldOffset(16)]
             public CACHE_DESCRIPTOR Cache;
-            [FieldOffset(12)]
+            [FieldOffset(16)]
             public UInt32 NodeNumber;
             // Remaining is reserved in all situations
-            [FieldOffset(12)]
+            [FieldOffset(16)]
             public UInt64 Reserved1;
-            [FieldOffset(20)]
+            [FieldOffset(24)]
             public UInt64 Reserved2;
         }
 

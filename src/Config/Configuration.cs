@@ -60,44 +60,50 @@ namespace Veltefen.Tracker.Config
                         {
                             ConfigMutex.SetAccessControl(App.SecuritySettings);
                             ConfigMutex.WaitOne();
-                            // The file is read under the config mutex so a concurrent SaveConfig
-                            // in another process cannot be half-written when read.
-                            App.config = (ConfigurationObj)Common.DeserializeObject(typeof(ConfigurationObj), path);
                             try
                             {
-                                // Swallows the exception raised when deserialization returned
-                                // null; the null case is handled just below.
-                                App.config.SessionID = Guid.NewGuid().ToString();
-                            }
-                            catch
-                            {
-                            }
-                            // doesnt exist
-                            if (App.config == null)
-                            {
-                                // Unreadable file: same path as a first install, with a fresh
-                                // config, new key pair and registration.
-                                App.config = CreateConfig(configObj);
-
-                                SysInfoObj sysInfo = SysInfo.GetSystemInformationForNewReg();
-                                CreateKeyPair();
-                                SaveConfig(App.config);
-                                App.config.SessionID = Guid.NewGuid().ToString();
-                                CallHome.RegisterNew(sysInfo);
-                                if (App.config != null)
+                                // The file is read under the config mutex so a concurrent SaveConfig
+                                // in another process cannot be half-written when read.
+                                App.config = (ConfigurationObj)Common.DeserializeObject(typeof(ConfigurationObj), path);
+                                try
                                 {
-                                    ThreadPool.QueueUserWorkItem(CollectSysInfoAndSync);
+                                    // Swallows the exception raised when deserialization returned
+                                    // null; the null case is handled just below.
+                                    App.config.SessionID = Guid.NewGuid().ToString();
+                                }
+                                catch
+                                {
+                                }
+                                // doesnt exist
+                                if (App.config == null)
+                                {
+                                    // Unreadable file: same path as a first install, with a fresh
+                                    // config, new key pair and registration.
+                                    App.config = CreateConfig(configObj);
+
+                                    SysInfoObj sysInfo = SysInfo.GetSystemInformationForNewReg();
+                                    CreateKeyPair();
+                                    SaveConfig(App.config);
+                                    App.config.SessionID = Guid.NewGuid().ToString();
+                                    CallHome.RegisterNew(sysInfo);
+                                    if (App.config != null)
+                                    {
+                                        ThreadPool.QueueUserWorkItem(CollectSysInfoAndSync);
+                                    }
+                                }
+
+                                // create webproxy object if proxy was defined
+                                if (App.config.Proxy != null && !String.IsNullOrEmpty(App.config.Proxy.Address))
+                                {
+                                    // Proxy credentials are rebuilt into a WebProxy on each load,
+                                    // since only the Proxy settings object comes from the file.
+                                    App.config.wProxy = new WebProxy(new Uri(App.config.Proxy.Address), false, null, new NetworkCredential(App.config.Proxy.Username, App.config.Proxy.Password));
                                 }
                             }
-
-                            // create webproxy object if proxy was defined
-                            if (App.config.Proxy != null && !String.IsNullOrEmpty(App.config.Proxy.Address))
+                            finally
                             {
-                                // Proxy credentials are rebuilt into a WebProxy on each load,
-                                // since only the Proxy settings object comes from the file.
-                                App.config.wProxy = new WebProxy(new Uri(App.config.Proxy.Address), false, null, new NetworkCredential(App.config.Proxy.Username, App.config.Proxy.Password));
+                                ConfigMutex.ReleaseMutex();
                             }
-                            ConfigMutex.ReleaseMutex();
                         }
                         // Runs after the mutex is released because UpdateConfig may call
                         // SaveConfig, which takes the same mutex again.
@@ -499,7 +505,7 @@ namespace Veltefen.Tracker.Config
                 {
                     str2 = App.tbc.FilePath;
                 }
-                str.AppendFormat(str2);
+                str.Append(str2);
             }
             catch (Exception exc)
             {
