@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Veltefen.Tracker.Config;
 using Veltefen.Tracker.SystemInfo;
+using Veltefen.Tracker.Transmit;
 using Xunit;
 
 namespace Veltefen.Tracker.Tests
@@ -29,6 +33,57 @@ namespace Veltefen.Tracker.Tests
             Assert.Contains(App.config.ClientID + ":", tracker.ServerFile("clients.txt"));
             Assert.Contains("<ClientID>" + App.config.ClientID + "</ClientID>", tracker.Read("tbconfig.xml"));
             Assert.DoesNotContain("PlatformNotSupported", tracker.Read("tbDebug.log"));
+        }
+
+        [Fact]
+        public void StartOnAnInaccessiblePathReleasesItsLocks()
+        {
+            TBConfig inaccessible = new TBConfig();
+            // A folder below a file can't be opened.
+            inaccessible.FilePath = tracker.Folder + "tbconfig.xml" + Path.DirectorySeparatorChar;
+            string configMutex = @"Global\VeltefenConfigMutex" + App.HashedFilePath;
+            string debugMutex = @"Global\VeltefenDebugMutex" + App.HashedFilePath;
+            // Open handles, as another process waiting on them would hold.
+            using (new Mutex(false, configMutex))
+            using (new Mutex(false, debugMutex))
+            {
+                try
+                {
+                    App.Start(inaccessible);
+                    Assert.Equal(StartStatusEnum.PathInaccessible, App.StartStatus);
+                }
+                finally
+                {
+                    App.startStatus = StartStatusEnum.OK;
+                }
+                Assert.True(TrackerFixture.Free(configMutex));
+                Assert.True(TrackerFixture.Free(debugMutex));
+            }
+        }
+
+        [Fact]
+        public void ConfigLoadWithABadProxyAddressReleasesTheConfigLock()
+        {
+            string configMutex = @"Global\VeltefenConfigMutex" + App.HashedFilePath;
+            ConfigurationObj loaded = App.config;
+            App.config.Proxy = new TBProxy();
+            App.config.Proxy.Address = "not a proxy address";
+            Configuration.SaveConfig(App.config);
+            using (new Mutex(false, configMutex))
+            {
+                try
+                {
+                    // As the timer reloads it after a failed registration.
+                    Configuration.LoadConfig(tracker.Config);
+                }
+                finally
+                {
+                    App.config = loaded;
+                    App.config.Proxy = null;
+                    Configuration.SaveConfig(App.config);
+                }
+                Assert.True(TrackerFixture.Free(configMutex));
+            }
         }
 
         [Fact]
@@ -80,6 +135,22 @@ namespace Veltefen.Tracker.Tests
             }
         }
 
+        [Fact]
+        public void SessionCallsBeforeStartReturnQuietly()
+        {
+            TBConfig started = App.tbc;
+            App.tbc = null;
+            try
+            {
+                App.SessionStart("early");
+                App.SessionStop("early");
+            }
+            finally
+            {
+                App.tbc = started;
+            }
+        }
+
         private bool LoggedUnder(string sessionID, string evnt)
         {
             Regex line = new Regex(" :> " + sessionID + " :> [0-9]+ :> " + Regex.Escape(evnt));
@@ -123,7 +194,9 @@ namespace Veltefen.Tracker.Tests
         public void KeyCheckAndKeyChangedSendTheKeyAndReadTheRefusal()
         {
             TBLicenseInfo check = App.KeyCheck("TEST-KEY-1");
-            TBLicenseInfo change = App.KeyChanged("TEST-KEY-2");
+            // Longer than one 100-byte block.
+            string longKey = "TEST-KEY-2-" + new string('X', 120);
+            TBLicenseInfo change = App.KeyChanged(longKey);
 
             foreach (TBLicenseInfo info in new[] { check, change })
             {
@@ -133,7 +206,7 @@ namespace Veltefen.Tracker.Tests
                 Assert.Equal(0, info.LicenseActivated);
             }
             Assert.Contains("keycheck key\nTEST-KEY-1\n", tracker.ServerFile("requests.log"));
-            Assert.Contains("keychange key\nTEST-KEY-2\n", tracker.ServerFile("requests.log"));
+            Assert.Contains("keychange key\n" + longKey + "\n", tracker.ServerFile("requests.log"));
         }
 
         [Fact]
@@ -161,6 +234,84 @@ namespace Veltefen.Tracker.Tests
 
             Assert.True(TrackerFixture.WaitFor(() => tracker.ServerFile("uploads.log").Contains("Tests|Whitelisted :> 7")));
             Assert.Equal(syncs + 1, Regex.Matches(tracker.ServerFile("requests.log"), " sync\n").Count);
+        }
+
+        [Fact]
+        public void FailedSyncSendsItsFeaturesWithTheNextSync()
+        {
+            App.EventTrack("Tests", "Unsent", null);
+            Assert.True(TrackerFixture.WaitFor(() => App.config.FeatureList.Exists(f => f.FeatureName == "Tests|Unsent")));
+
+            string url = App.config.CallHomeUrl;
+            App.config.CallHomeUrl = "http://127.0.0.1:1";
+            try
+            {
+                Assert.False(CallHome.Sync(null, false));
+            }
+            finally
+            {
+                App.config.CallHomeUrl = url;
+            }
+            Assert.True(CallHome.Sync(null, false));
+            Assert.Matches(new Regex("FTlist:[^\n]*Tests\\|Unsent"), tracker.ServerFile("requests.log"));
+        }
+
+        [Fact]
+        public void NoLogAnswerWithAConfigBlockKeepsTheLog()
+        {
+            string noLogUrl;
+            Process noLog = tracker.StartServer(out noLogUrl, TrackerFixture.Settings.Select(s => s == "uploadlog:1" ? "uploadlog:NOLOG" : s).ToArray());
+            string url = App.config.CallHomeUrl;
+            App.config.CallHomeUrl = noLogUrl;
+            try
+            {
+                App.EventTrack("Tests", "Whitelisted", 13);
+                Assert.True(tracker.Logged("Tests|Whitelisted :> 13 "));
+
+                Assert.True(CallHome.Sync(null, false));
+                Assert.Contains("Tests|Whitelisted :> 13 ", tracker.Read("tblog.log"));
+            }
+            finally
+            {
+                App.config.CallHomeUrl = url;
+                noLog.Kill();
+            }
+        }
+
+        [Fact]
+        public void SessionCountSkipsTheSizeMarker()
+        {
+            string logPath = tracker.Folder + "tblog.log";
+            string kept = tracker.Read("tblog.log");
+            string session = App.config.SessionID;
+            int threshold = App.config.FileSizeThresholdKB;
+            try
+            {
+                // A session that ran 150 seconds, then a full log.
+                File.WriteAllText(logPath, "2026-01-01T00:00:00 :> " + App.config.SEQ + "\n"
+                    + "2026-01-01T00:00:00 :> " + session + " :> 0 :> 0012 :> " + session + " \n"
+                    + "2026-01-01T00:02:30 :> " + session + " :> 150 :> 0014 :> Tests|Whitelisted :> 1 \n");
+                App.config.FileSizeThresholdKB = 0;
+                App.config.LogFull = false;
+                App.EventTrack("Tests", "Whitelisted", 14);
+                Assert.True(TrackerFixture.WaitFor(() => tracker.Read("tblog.log").Contains(":> 9001")));
+
+                Assert.Equal(new long[] { 1, 2 }, FileHandler.GetLogSessionCountAndTime());
+            }
+            finally
+            {
+                App.config.FileSizeThresholdKB = threshold;
+                App.config.LogFull = false;
+                Configuration.SaveConfig(App.config);
+                if (kept == "")
+                {
+                    File.Delete(logPath);
+                }
+                else
+                {
+                    File.WriteAllText(logPath, kept);
+                }
+            }
         }
 
         [Fact]

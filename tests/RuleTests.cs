@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -39,6 +40,18 @@ namespace Veltefen.Tracker.Tests
 
             Assert.True(Common.VerifySignature(signature, "signed text", App.config.CleanPUK));
             Assert.False(Common.VerifySignature(signature, "signed texT", App.config.CleanPUK));
+
+            // A key that can't be read gives no signature, as the log upload's auth field.
+            string prime = App.config.PRKp;
+            App.config.PRKp = "not base64";
+            try
+            {
+                Assert.Equal("", Common.CreateSignature(Encoding.UTF8.GetBytes("signed text")));
+            }
+            finally
+            {
+                App.config.PRKp = prime;
+            }
         }
 
         [Fact]
@@ -50,8 +63,41 @@ namespace Veltefen.Tracker.Tests
                 Key(App.config.PRKExponent), Key(App.config.PRKp), Key(App.config.PRKq), Key(App.config.PRKdP), Key(App.config.PRKdQ), Key(App.config.PRKqInv));
             Pkcs1Encoding decryptor = new Pkcs1Encoding(new RsaEngine());
             decryptor.Init(false, key);
-            byte[] data = Convert.FromBase64String(encrypted);
-            Assert.Equal("licence key", Encoding.UTF8.GetString(decryptor.ProcessBlock(data, 0, data.Length)));
+            Func<string, byte[]> decrypt = blocks => Enumerable.Range(0, blocks.Length / 172)
+                .SelectMany(i => { byte[] data = Convert.FromBase64String(blocks.Substring(i * 172, 172)); return decryptor.ProcessBlock(data, 0, data.Length); })
+                .ToArray();
+            Assert.Equal("licence key", Encoding.UTF8.GetString(decrypt(encrypted)));
+
+            // Text and hash longer than one 100-byte block: each block is encrypted and kept.
+            string text = new string('k', 90);
+            byte[] hash = Common.HashSHA256ToByteArray(text);
+            Assert.Equal(Encoding.UTF8.GetBytes(text).Concat(hash), decrypt(Common.EncryptString(text, hash, App.config.CleanPUK)));
+        }
+
+        [Fact]
+        public void DebugLogFailureReleasesItsLock()
+        {
+            string debugLog = tracker.Folder + "tbDebug.log";
+            string debugMutex = @"Global\VeltefenDebugMutex" + App.HashedFilePath;
+            File.Move(debugLog, debugLog + ".kept");
+            // The debug log can't be written while a folder takes its name.
+            Directory.CreateDirectory(debugLog);
+            try
+            {
+                // An open handle, as another process waiting on it would hold.
+                using (new Mutex(false, debugMutex))
+                {
+                    FileHandler.LogError("unwritten error");
+                    Assert.True(TrackerFixture.Free(debugMutex));
+                    FileHandler.LogError("Tests", "unwritten error");
+                    Assert.True(TrackerFixture.Free(debugMutex));
+                }
+            }
+            finally
+            {
+                Directory.Delete(debugLog);
+                File.Move(debugLog + ".kept", debugLog);
+            }
         }
 
         [Fact]

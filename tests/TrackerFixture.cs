@@ -27,27 +27,7 @@ namespace Veltefen.Tracker.Tests
             Folder = Path.Combine(root, "client") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(ServerData);
             Directory.CreateDirectory(Folder);
-            string settings = Path.Combine(root, "callhome.txt");
-            File.WriteAllLines(settings, new[] {
-                "synctimethreshold:30", "versiontimethreshold:0", "messagetimethreshold:0", "systemtimethreshold:24",
-                "keytimethreshold:0", "ftflag:1", "ftwhitelist:Tests|Whitelisted", "uploadlog:1",
-                "message:1:First message", "message:1:Second message",
-                "newestversion:2.0.0.0", "newestfriendly:2.0", "downloadurl:{base}/download", "changelogurl:{base}/changelog" });
-
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port;
-
-            // tests/bin/<configuration>/net48 -> stubs/bin/<configuration>/net10.0
-            DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string stub = Path.Combine(output.Parent.Parent.Parent.Parent.FullName, "stubs", "bin", output.Parent.Name, "net10.0", "CallHomeStub.dll");
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", String.Format("\"{0}\" {1} \"{2}\" \"{3}\"", stub, port, ServerData, settings));
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            server = Process.Start(start);
-            server.StandardOutput.ReadLine();
+            server = StartServer(out Url, Settings);
 
             Config.URL = Url;
             Config.FilePath = Folder;
@@ -57,6 +37,63 @@ namespace Veltefen.Tracker.Tests
             WaitFor(() => App.StartStatus != StartStatusEnum.Loading);
             // The first sync uploads the log that Start began.
             WaitFor(() => File.Exists(Path.Combine(ServerData, "uploads.log")));
+        }
+
+        /// <summary>
+        /// The fixture's settings for the call-home stand-in.
+        /// </summary>
+        public static readonly string[] Settings = {
+            "synctimethreshold:30", "versiontimethreshold:0", "messagetimethreshold:0", "systemtimethreshold:24",
+            "keytimethreshold:0", "ftflag:1", "ftwhitelist:Tests|Whitelisted", "uploadlog:1",
+            "message:1:First message", "message:1:Second message",
+            "newestversion:2.0.0.0", "newestfriendly:2.0", "downloadurl:{base}/download", "changelogurl:{base}/changelog" };
+
+        /// <summary>
+        /// Starts a call-home stand-in on a free loopback port. It keeps its data in ServerData,
+        /// so a second one knows the server key and the registered client too.
+        /// </summary>
+        public Process StartServer(out string url, string[] settings)
+        {
+            string file = Path.Combine(Path.GetDirectoryName(ServerData), "callhome-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(file, settings);
+
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            url = "http://127.0.0.1:" + port;
+
+            // tests/bin/<configuration>/net48 -> stubs/bin/<configuration>/net10.0
+            DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string stub = Path.Combine(output.Parent.Parent.Parent.Parent.FullName, "stubs", "bin", output.Parent.Name, "net10.0", "CallHomeStub.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", String.Format("\"{0}\" {1} \"{2}\" \"{3}\"", stub, port, ServerData, file));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            Process started = Process.Start(start);
+            started.StandardOutput.ReadLine();
+            return started;
+        }
+
+        /// <summary>
+        /// Whether another thread gets the named mutex within two seconds.
+        /// </summary>
+        public static bool Free(string mutexName)
+        {
+            bool acquired = false;
+            Thread other = new Thread(() =>
+            {
+                using (Mutex mutex = new Mutex(false, mutexName))
+                {
+                    acquired = mutex.WaitOne(2000);
+                    if (acquired)
+                    {
+                        mutex.ReleaseMutex();
+                    }
+                }
+            });
+            other.Start();
+            other.Join();
+            return acquired;
         }
 
         public static bool WaitFor(Func<bool> condition)
