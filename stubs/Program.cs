@@ -136,8 +136,9 @@ static class Program
         switch (rtype)
         {
             case "sync":
-                // uploadlog: 1 answers the upload URL, 0 "null", another value (NOLOG, PURGELOG) as it is.
-                StringBuilder answer = new StringBuilder(Setting("uploadlog") == "1" ? baseUrl + "/upload" : Setting("uploadlog") == "0" ? "null" : Setting("uploadlog"));
+                // uploadlog: 1 answers the upload URL, 0 or none "null", another value (NOLOG, PURGELOG) as it is.
+                string uploadLog = Setting("uploadlog") ?? "0";
+                StringBuilder answer = new StringBuilder(uploadLog == "1" ? baseUrl + "/upload" : uploadLog == "0" ? "null" : uploadLog);
                 answer.Append("\n\n****CONFIG\n" + ConfigLines());
                 if (Setting("reachout") != null && reqdata.Contains("SendReachOut:1"))
                 {
