@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Veltefen.Tracker.Config;
@@ -275,6 +277,46 @@ namespace Veltefen.Tracker.Tests
             {
                 App.config.CallHomeUrl = url;
                 noLog.Kill();
+            }
+        }
+
+        [Fact]
+        public void EventTrackedDuringTheLogUploadIsKept()
+        {
+            // The sync answer sends the upload here, where an event is tracked before "accepted".
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string uploadUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            HttpListener upload = new HttpListener();
+            upload.Prefixes.Add(uploadUrl);
+            upload.Start();
+            string syncUrl;
+            Process server = tracker.StartServer(out syncUrl, TrackerFixture.Settings.Select(s => s == "uploadlog:1" ? "uploadlog:" + uploadUrl : s).ToArray());
+            string url = App.config.CallHomeUrl;
+            App.config.CallHomeUrl = syncUrl;
+            Thread answer = new Thread(() =>
+            {
+                HttpListenerContext context = upload.GetContext();
+                App.EventTrack("Tests", "Whitelisted", 15);
+                Thread.Sleep(1000);
+                using (StreamWriter writer = new StreamWriter(context.Response.OutputStream))
+                {
+                    writer.Write("accepted");
+                }
+            });
+            answer.Start();
+            try
+            {
+                Assert.True(CallHome.Sync(null, false));
+                answer.Join();
+                Assert.True(tracker.Logged("Tests|Whitelisted :> 15 "));
+            }
+            finally
+            {
+                App.config.CallHomeUrl = url;
+                upload.Close();
+                server.Kill();
             }
         }
 

@@ -96,20 +96,34 @@ namespace Veltefen.Tracker.Transmit
                                 {
                                     if (cookie != null)
                                     {
-                                        resp = DoSecondRequest(resp, cookie);
-                                        string logFilePath;
-                                        if (App.tbc.FilePath.Equals(String.Empty))
+                                        // The log stays locked from its upload until the new log
+                                        // begins, so an event written in between is not lost.
+                                        using (Mutex logMutex = new Mutex(false, "Global\\VeltefenLogMutex" + App.HashedFilePath))
                                         {
-                                            logFilePath = "tblog.log";
-                                        }
-                                        else
-                                        {
-                                            logFilePath = App.tbc.FilePath + "tblog.log";
-                                        }
+                                            logMutex.SetAccessControl(App.SecuritySettings);
+                                            logMutex.WaitOne();
+                                            try
+                                            {
+                                                resp = DoSecondRequest(resp, cookie);
+                                                string logFilePath;
+                                                if (App.tbc.FilePath.Equals(String.Empty))
+                                                {
+                                                    logFilePath = "tblog.log";
+                                                }
+                                                else
+                                                {
+                                                    logFilePath = App.tbc.FilePath + "tblog.log";
+                                                }
 
-                                        if (resp.Trim().ToLower().Equals("accepted"))
-                                        {
-                                            FileHandler.CreateLogFile(logFilePath);
+                                                if (resp.Trim().ToLower().Equals("accepted"))
+                                                {
+                                                    FileHandler.CreateLogFile(logFilePath);
+                                                }
+                                            }
+                                            finally
+                                            {
+                                                logMutex.ReleaseMutex();
+                                            }
                                         }
                                     }
                                 }
