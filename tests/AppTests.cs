@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Veltefen.Tracker.Config;
@@ -284,10 +283,7 @@ namespace Veltefen.Tracker.Tests
         public void EventTrackedDuringTheLogUploadIsKept()
         {
             // The sync answer sends the upload here, where an event is tracked before "accepted".
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string uploadUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string uploadUrl = "http://127.0.0.1:" + TrackerFixture.FreePort() + "/";
             HttpListener upload = new HttpListener();
             upload.Prefixes.Add(uploadUrl);
             upload.Start();

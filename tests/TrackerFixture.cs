@@ -57,10 +57,7 @@ namespace Veltefen.Tracker.Tests
             string file = Path.Combine(Path.GetDirectoryName(ServerData), "callhome-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllLines(file, settings);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             url = "http://127.0.0.1:" + port;
 
             // tests/bin/<configuration>/net48 -> stubs/bin/<configuration>/net10.0
@@ -72,6 +69,18 @@ namespace Veltefen.Tracker.Tests
             Process started = Process.Start(start);
             started.StandardOutput.ReadLine();
             return started;
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>
