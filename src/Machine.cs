@@ -171,9 +171,7 @@ namespace Veltefen.Tracker
             int logicalCores = 0;
             for (int i = 0; i < processorInfo.Count; i++)
             {
-                // ToString of the enum equals its member name, so this counts entries whose
-                // Relationship is RelationProcessorCore.
-                if (((RelationProcessorCore)processorInfo[i].Relationship).ToString() == "RelationProcessorCore")
+                if (processorInfo[i].Relationship == LOGICAL_PROCESSOR_RELATIONSHIP.RelationProcessorCore)
                 {
                     logicalCores++;
                 }
@@ -185,7 +183,7 @@ namespace Veltefen.Tracker
             // entries yield (2, 8).
             foreach (var info in processorInfo)
             {
-                if (info.Relationship == RelationProcessorCore.RelationProcessorPackage)
+                if (info.Relationship == LOGICAL_PROCESSOR_RELATIONSHIP.RelationProcessorPackage)
                 {
                     count++;
                 }
@@ -201,7 +199,7 @@ namespace Veltefen.Tracker
             // tuple values are then equal.
             foreach (var info in processorInfo)
             {
-                if (info.Relationship == RelationProcessorCore.RelationProcessorCore)
+                if (info.Relationship == LOGICAL_PROCESSOR_RELATIONSHIP.RelationProcessorCore)
                 {
                     count++;
                 }
@@ -594,7 +592,7 @@ namespace Veltefen.Tracker
         /// Values 0 to 3 must match the native relationship codes; the structs marshal this enum as
         /// a 4-byte U4.
         /// </summary>
-        private enum RelationProcessorCore
+        private enum LOGICAL_PROCESSOR_RELATIONSHIP
         {
             RelationProcessorCore,
             RelationNumaNode,
@@ -607,15 +605,15 @@ namespace Veltefen.Tracker
         /// </summary>
         private class ProcessorInfo
         {
-            public ProcessorInfo(RelationProcessorCore relationShip, byte flags, UInt32 processorMask)
+            public ProcessorInfo(LOGICAL_PROCESSOR_RELATIONSHIP relationShip, byte flags, UInt32 processorMask)
             {
                 _Relationship = relationShip;
                 _Flags = flags;
                 _ProcessorMask = processorMask;
             }
 
-            private RelationProcessorCore _Relationship;
-            public RelationProcessorCore Relationship { get { return _Relationship; } }
+            private LOGICAL_PROCESSOR_RELATIONSHIP _Relationship;
+            public LOGICAL_PROCESSOR_RELATIONSHIP Relationship { get { return _Relationship; } }
 
             private byte _Flags;
             public byte Flags { get { return _Flags; } }
@@ -635,7 +633,7 @@ namespace Veltefen.Tracker
             public UInt32 ProcessorMask;
             [FieldOffset(8)]
             [MarshalAs(UnmanagedType.U4)]
-            public RelationProcessorCore Relationship;
+            public LOGICAL_PROCESSOR_RELATIONSHIP Relationship;
             [FieldOffset(16)]
             public Byte Flags;
             /// <summary>
@@ -664,7 +662,7 @@ namespace Veltefen.Tracker
             public UInt32 ProcessorMask;
             [FieldOffset(4)]
             [MarshalAs(UnmanagedType.U4)]
-            public RelationProcessorCore Relationship;
+            public LOGICAL_PROCESSOR_RELATIONSHIP Relationship;
             [FieldOffset(8)]
             public Byte Flags;
             [FieldOffset(8)]
