@@ -52,8 +52,7 @@ namespace Veltefen.Tracker
 
                 fileStream = new FileStream(fileName, FileMode.Open);
                 reader = new XmlTextReader(fileStream);
-                object result = serializer.Deserialize(reader);
-                return result;
+                return serializer.Deserialize(reader);
             }
             catch (Exception ex)
             {
@@ -103,10 +102,8 @@ namespace Veltefen.Tracker
             {
                 UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(toHash);
-                byte[] result;
                 System.Security.Cryptography.SHA256 hasher = new System.Security.Cryptography.SHA256Managed();
-                result = hasher.ComputeHash(bytes);
-                return Convert.ToBase64String(result);
+                return Convert.ToBase64String(hasher.ComputeHash(bytes));
             }
             catch (Exception ex)
             {
@@ -121,10 +118,8 @@ namespace Veltefen.Tracker
             {
                 UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(toHash);
-                byte[] result;
                 System.Security.Cryptography.SHA256 hasher = new System.Security.Cryptography.SHA256Managed();
-                result = hasher.ComputeHash(bytes);
-                return result;
+                return hasher.ComputeHash(bytes);
             }
             catch (Exception ex)
             {
@@ -201,12 +196,12 @@ namespace Veltefen.Tracker
             {
                 byte[] data = System.Convert.FromBase64String(publicKey);
                 BigInteger modulus = new BigInteger(1, data);
-                byte[] ExponentData = { 1, 0, 1 };
-                BigInteger exponent = new BigInteger(1, ExponentData);
+                byte[] exponentData = { 1, 0, 1 };
+                BigInteger exponent = new BigInteger(1, exponentData);
 
-                RsaKeyParameters PublicKey = new RsaKeyParameters(false, modulus, exponent);
-                RsaEngine RsaEngine = new RsaEngine();
-                RsaEngine.Init(true, PublicKey);
+                RsaKeyParameters key = new RsaKeyParameters(false, modulus, exponent);
+                RsaEngine engine = new RsaEngine();
+                engine.Init(true, key);
                 byte[] dataBytes = Encoding.UTF8.GetBytes(stringToEncrypt);
                 byte[] dataToEncrypt = new byte[hashToEncrypt.Length + dataBytes.Length];
                 for (int i = 0; i < dataBytes.Length; i++)
@@ -245,10 +240,8 @@ namespace Veltefen.Tracker
                 }
                 foreach (byte[] part in partitions)
                 {
-                    byte[] toEncrypt;
-                    PKCSPad PKCSPad = new PKCSPad(1024);
-                    toEncrypt = PKCSPad.PadData(part);
-                    byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
+                    byte[] toEncrypt = new PKCSPad(1024).PadData(part);
+                    byte[] encryptedData = engine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
                     result += Convert.ToBase64String(encryptedData);
                 }
             }
@@ -266,12 +259,12 @@ namespace Veltefen.Tracker
             {
                 byte[] data = System.Convert.FromBase64String(publicKey);
                 BigInteger modulus = new BigInteger(1, data);
-                byte[] ExponentData = { 1, 0, 1 };
-                BigInteger exponent = new BigInteger(1, ExponentData);
+                byte[] exponentData = { 1, 0, 1 };
+                BigInteger exponent = new BigInteger(1, exponentData);
 
-                RsaKeyParameters PublicKey = new RsaKeyParameters(false, modulus, exponent);
-                RsaEngine RsaEngine = new RsaEngine();
-                RsaEngine.Init(true, PublicKey);
+                RsaKeyParameters key = new RsaKeyParameters(false, modulus, exponent);
+                RsaEngine engine = new RsaEngine();
+                engine.Init(true, key);
                 byte[] dataToEncrypt = Encoding.UTF8.GetBytes(stringToEncrypt);
                 List<byte[]> partitions = new List<byte[]>();
                 byte[] partition;
@@ -302,10 +295,8 @@ namespace Veltefen.Tracker
 
                 foreach (byte[] part in partitions)
                 {
-                    byte[] toEncrypt;
-                    PKCSPad PKCSPad = new PKCSPad(1024);
-                    toEncrypt = PKCSPad.PadData(part);
-                    byte[] encryptedData = RsaEngine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
+                    byte[] toEncrypt = new PKCSPad(1024).PadData(part);
+                    byte[] encryptedData = engine.ProcessBlock(toEncrypt, 0, toEncrypt.Length);
                     result += Convert.ToBase64String(encryptedData);
                 }
             }
@@ -321,12 +312,11 @@ namespace Veltefen.Tracker
             try
             {
                 //generating the signature for API authentication
-                RsaEngine engine = new RsaEngine();
                 string str = App.config.PRKModulus;
                 byte[] data = System.Convert.FromBase64String(str);
                 BigInteger modulus = new BigInteger(1, data);
-                byte[] ExponentData = { 1, 0, 1 };
-                BigInteger exponent = new BigInteger(1, ExponentData);
+                byte[] exponentData = { 1, 0, 1 };
+                BigInteger exponent = new BigInteger(1, exponentData);
 
                 str = App.config.PRKExponent;
                 data = System.Convert.FromBase64String(str);
@@ -354,15 +344,14 @@ namespace Veltefen.Tracker
 
                 //set keys
                 RsaPrivateCrtKeyParameters privateKey = new RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
-                engine.Init(true, privateKey);
 
                 //Create signature
-                ISigner Signer = SignerUtilities.GetSigner("SHA256withRSA");
-                Signer.Init(true, privateKey);
+                ISigner signer = SignerUtilities.GetSigner("SHA256withRSA");
+                signer.Init(true, privateKey);
 
                 byte[] dataByte = Encoding.UTF8.GetBytes(s);
-                Signer.BlockUpdate(dataByte, 0, dataByte.Length);
-                byte[] sign = Signer.GenerateSignature();
+                signer.BlockUpdate(dataByte, 0, dataByte.Length);
+                byte[] sign = signer.GenerateSignature();
                 return Convert.ToBase64String(sign);
             }
             catch (Exception ex)
@@ -378,12 +367,11 @@ namespace Veltefen.Tracker
             try
             {
                 //generating the signature for API authentication
-                RsaEngine engine = new RsaEngine();
                 string str = App.config.PRKModulus;
                 byte[] data = System.Convert.FromBase64String(str);
                 BigInteger modulus = new BigInteger(1, data);
-                byte[] ExponentData = { 1, 0, 1 };
-                BigInteger exponent = new BigInteger(1, ExponentData);
+                byte[] exponentData = { 1, 0, 1 };
+                BigInteger exponent = new BigInteger(1, exponentData);
 
                 str = App.config.PRKExponent;
                 data = System.Convert.FromBase64String(str);
@@ -411,14 +399,13 @@ namespace Veltefen.Tracker
 
                 //set keys
                 RsaPrivateCrtKeyParameters privateKey = new RsaPrivateCrtKeyParameters(modulus, exponent, privateExp, privateP, privateQ, privateDp, privateDQ, privateQInv);
-                engine.Init(true, privateKey);
 
                 //Create signature
-                ISigner Signer = SignerUtilities.GetSigner("SHA256withRSA");
-                Signer.Init(true, privateKey);
+                ISigner signer = SignerUtilities.GetSigner("SHA256withRSA");
+                signer.Init(true, privateKey);
 
-                Signer.BlockUpdate(s, 0, s.Length);
-                result = Signer.GenerateSignature();
+                signer.BlockUpdate(s, 0, s.Length);
+                result = signer.GenerateSignature();
             }
             catch (Exception ex)
             {
@@ -431,23 +418,19 @@ namespace Veltefen.Tracker
         {
             try
             {
-                string base64Key = key;
-                byte[] data = System.Convert.FromBase64String(base64Key);
+                byte[] data = System.Convert.FromBase64String(key);
                 BigInteger modulus = new BigInteger(1, data);
-                byte[] ExponentData = { 1, 0, 1 };
-                BigInteger exponent = new BigInteger(1, ExponentData);
+                byte[] exponentData = { 1, 0, 1 };
+                BigInteger exponent = new BigInteger(1, exponentData);
 
-                RsaKeyParameters key1 = new RsaKeyParameters(false, modulus, exponent);
-                RsaEngine engine = new RsaEngine();
-                engine.Init(false, key1);
+                RsaKeyParameters publicKey = new RsaKeyParameters(false, modulus, exponent);
 
                 ISigner sign = SignerUtilities.GetSigner("SHA256withRSA");
-                sign.Init(false, key1);
+                sign.Init(false, publicKey);
                 byte[] signdata = Encoding.UTF8.GetBytes(verifiedString);
                 sign.BlockUpdate(signdata, 0, signdata.Length);
                 byte[] signVerifyData = System.Convert.FromBase64String(stringToVerify);
-                bool verified = sign.VerifySignature(signVerifyData);
-                return verified;
+                return sign.VerifySignature(signVerifyData);
             }
             catch (Exception ex)
             {
