@@ -85,7 +85,7 @@ namespace Veltefen.Tracker.Transmit
                         App.config.LicenseInfoSectionChange = 0;
                         App.config.ProductInfoSectionChange = 0;
 
-                        if ((int)App.config.PrivacyMode == 0)
+                        if (App.config.PrivacyMode == TBPrivacyMode.Full)
                         {
                             bool stopSecReq = false;
                             string resp = ParseSyncResponse(resp1, out stopSecReq, authorizedSignature);
@@ -389,9 +389,9 @@ namespace Veltefen.Tracker.Transmit
                 {
                     if (VerifyMac(response))
                     {
-                        int signatureIndex = response.IndexOf("\n");
-                        int lastSignatureIndex = response.LastIndexOf("\n");
-                        string[] kvp = { response.Substring(0, signatureIndex), response.Substring(signatureIndex + 1, (lastSignatureIndex - signatureIndex - 1)) };
+                        int firstNewline = response.IndexOf("\n");
+                        int lastNewline = response.LastIndexOf("\n");
+                        string[] kvp = { response.Substring(0, firstNewline), response.Substring(firstNewline + 1, (lastNewline - firstNewline - 1)) };
 
                         int hasMessage = Convert.ToInt32(kvp[0]);
                         if (hasMessage > 0)
@@ -399,11 +399,11 @@ namespace Veltefen.Tracker.Transmit
                             message = kvp[1];
                             string[] msgType = new string[2];
 
-                            int count = message.IndexOf(':');
-                            if (count > 0)
+                            int colonIndex = message.IndexOf(':');
+                            if (colonIndex > 0)
                             {
-                                msgType[0] = message.Substring(0, count);
-                                msgType[1] = message.Substring(count + 1);
+                                msgType[0] = message.Substring(0, colonIndex);
+                                msgType[1] = message.Substring(colonIndex + 1);
                             }
                             returnedType = (MessageType)Convert.ToInt16(msgType[0]);
 
@@ -433,7 +433,7 @@ namespace Veltefen.Tracker.Transmit
 
         public static void Uninstall()
         {
-            String response = DoCallHome(App.config.CallHomeUrl, "uninst", "");
+            DoCallHome(App.config.CallHomeUrl, "uninst", "");
         }
 
         private static bool VerifyMac(string response)
@@ -730,18 +730,13 @@ namespace Veltefen.Tracker.Transmit
         private static void ParseReachOutResponse(string configResponse)
         {
             string[] lines = Regex.Split(configResponse, "\n");
-            string[] kvp = new string[2];
-            string[] reachOut;
-            string[] message;
-            kvp[1] = lines[1];
-            Thread thread;
-            reachOut = kvp[1].Split(new char[] { '|' });
+            string[] reachOut = lines[1].Split(new char[] { '|' });
 
             if (reachOut[0].Equals("2"))
             {
                 if (!ReachOut.WindowOpened)
                 {
-                    thread = new Thread(new ParameterizedThreadStart(ReachOut.LoadReachOutWindow));
+                    Thread thread = new Thread(new ParameterizedThreadStart(ReachOut.LoadReachOutWindow));
                     thread.SetApartmentState(ApartmentState.STA);
                     thread.Start(reachOut);
                 }
@@ -780,9 +775,7 @@ namespace Veltefen.Tracker.Transmit
             signature = Common.DecodeBase64(signature);
             string[] lines = Regex.Split(resp.Substring(0, resp.LastIndexOf("\n")), "\n");
 
-            string formatted = "";
-
-            return formatted;
+            return "";
         }
 
         private static string FormExtraDataVerCheck()
@@ -799,74 +792,74 @@ namespace Veltefen.Tracker.Transmit
 
         private static string FormExtraData(SysInfoObj obj, bool isClosing, bool isSyncReq)
         {
-            StringBuilder mac = new StringBuilder();
-            StringBuilder sB = new StringBuilder();
-            sB.Append("*CONFIG#0");
+            StringBuilder sections = new StringBuilder();
+            StringBuilder sectionIndex = new StringBuilder();
+            sectionIndex.Append("*CONFIG#0");
 
-            mac.Append("****CONFIG\n");
+            sections.Append("****CONFIG\n");
             long seq = FileHandler.GetLogSeqNum();
             if (seq == -1)
                 seq = App.config.SEQ;
 
             long[] logInfo = FileHandler.GetLogSessionCountAndTime();
 
-            mac.Append(String.Format("LOGSEQ:{0}\n", seq));
-            mac.Append(String.Format("PRIVACYMODE:{0}\n", Convert.ToInt16(App.config.PrivacyMode)));
+            sections.Append(String.Format("LOGSEQ:{0}\n", seq));
+            sections.Append(String.Format("PRIVACYMODE:{0}\n", Convert.ToInt16(App.config.PrivacyMode)));
 
             if (App.config.ProductInfoSectionChange > 0)
             {
-                sB.AppendFormat("*PRODINFO#{0}", mac.ToString().Length);
-                mac.Append("****PRODINFO\n");
-                mac.Append(String.Format("PRODVERSION:{0}\n", App.config.ProdVer));
-                mac.Append(String.Format("PRODBUILDNUM:{0}\n", App.config.ProdBuildNum));
-                mac.Append(String.Format("PRODEDITION:{0}\n", App.config.ProdEdition));
-                mac.Append(String.Format("PRODUCTLANGUAGE:{0}\n", App.config.ProductLanguage));
-                mac.Append(String.Format("BUILDKEY:{0}\n", App.config.BuildKey));
+                sectionIndex.AppendFormat("*PRODINFO#{0}", sections.ToString().Length);
+                sections.Append("****PRODINFO\n");
+                sections.Append(String.Format("PRODVERSION:{0}\n", App.config.ProdVer));
+                sections.Append(String.Format("PRODBUILDNUM:{0}\n", App.config.ProdBuildNum));
+                sections.Append(String.Format("PRODEDITION:{0}\n", App.config.ProdEdition));
+                sections.Append(String.Format("PRODUCTLANGUAGE:{0}\n", App.config.ProductLanguage));
+                sections.Append(String.Format("BUILDKEY:{0}\n", App.config.BuildKey));
             }
 
 
 
             if (isSyncReq)
             {
-                sB.AppendFormat("*LOGINFO#{0}", mac.ToString().Length);
-                mac.Append("****LOGINFO\n");
-                mac.Append(String.Format("SESSIONS:{0}\n", logInfo[0]));
-                mac.Append(String.Format("RUNTIME:{0}\n", logInfo[1]));
+                sectionIndex.AppendFormat("*LOGINFO#{0}", sections.ToString().Length);
+                sections.Append("****LOGINFO\n");
+                sections.Append(String.Format("SESSIONS:{0}\n", logInfo[0]));
+                sections.Append(String.Format("RUNTIME:{0}\n", logInfo[1]));
             }
 
             if (App.config.LicenseInfoSectionChange > 0)
             {
-                sB.AppendFormat("*LICENSING#{0}", mac.ToString().Length);
-                mac.Append("****LICENSING\n");
-                mac.Append(String.Format("KEYTYPE:{0}\n", Convert.ToInt16(App.config.TypeOfKey)));
-                mac.Append(String.Format("KEYEXPIRED:{0}\n", Convert.ToInt16(App.config.KeyExpired)));
-                mac.Append(String.Format("KEYACTIVATED:{0}\n", Convert.ToInt16(App.config.KeyActiviated)));
-                mac.Append(String.Format("KEYBLACKLISTED:{0}\n", Convert.ToInt16(App.config.KeyBlacklisted)));
-                mac.Append(String.Format("KEYWHITELISTED:{0}\n", Convert.ToInt16(App.config.KeyWhitelisted)));
+                sectionIndex.AppendFormat("*LICENSING#{0}", sections.ToString().Length);
+                sections.Append("****LICENSING\n");
+                sections.Append(String.Format("KEYTYPE:{0}\n", Convert.ToInt16(App.config.TypeOfKey)));
+                sections.Append(String.Format("KEYEXPIRED:{0}\n", Convert.ToInt16(App.config.KeyExpired)));
+                sections.Append(String.Format("KEYACTIVATED:{0}\n", Convert.ToInt16(App.config.KeyActiviated)));
+                sections.Append(String.Format("KEYBLACKLISTED:{0}\n", Convert.ToInt16(App.config.KeyBlacklisted)));
+                sections.Append(String.Format("KEYWHITELISTED:{0}\n", Convert.ToInt16(App.config.KeyWhitelisted)));
             }
 
             if (obj != null)
             {
-                sB.AppendFormat("*SYSINFO#{0}", mac.ToString().Length);
-                mac.Append("****SYSINFO\n");
-                mac.Append(String.Format("LIDPRESENT:{0}\n", obj.LidPresent));
-                mac.Append(String.Format("CPU:{0}\n", Common.FormatListToString(obj.CPU)));
-                mac.Append(String.Format("CPUARCHITECTURE:{0}\n", Convert.ToUInt16(obj.CPUArchitecture)));
-                mac.Append(String.Format("CURRENTCULTURE:{0}\n", obj.CurrentCulture));
-                mac.Append(String.Format("CURRENTUICULTURE:{0}\n", obj.CurrentUICulture));
-                mac.Append(String.Format("GPU:{0}\n", Common.FormatListToString(obj.GPU)));
-                mac.Append(String.Format("HASBATTERY:{0}\n", obj.HasBattery));
-                mac.Append(String.Format("MACADDRESS:{0}\n", Common.FormatListToString(obj.MACAddress)));
-                mac.Append(String.Format("OS:{0}\n", obj.OS));
-                mac.Append(String.Format("OSWORDLENGTH :{0}\n", obj.OsWordLength));
-                mac.Append(String.Format("PARTOFDOMAIN:{0}\n", obj.PartOfDomain));
-                mac.Append(String.Format("PROCESSORCOUNT:{0}\n", obj.ProcessorCount));
-                mac.Append(String.Format("CORECOUNT:{0}\n", obj.CoreCount));
-                mac.Append(String.Format("RAM:{0}\n", obj.RAM));
-                mac.Append(String.Format("SCREENCOUNT:{0}\n", obj.ScreenCount));
-                mac.Append(String.Format("SCREENRESOLUTION:{0}\n", obj.ScreenRes));
-                mac.Append(String.Format("CLRVERSION:{0}\n", Common.FormatListToString(obj.CLRVersion)));
-                mac.Append(String.Format("UTCOFFSET:{0}\n", obj.UTCOffset));
+                sectionIndex.AppendFormat("*SYSINFO#{0}", sections.ToString().Length);
+                sections.Append("****SYSINFO\n");
+                sections.Append(String.Format("LIDPRESENT:{0}\n", obj.LidPresent));
+                sections.Append(String.Format("CPU:{0}\n", Common.FormatListToString(obj.CPU)));
+                sections.Append(String.Format("CPUARCHITECTURE:{0}\n", Convert.ToUInt16(obj.CPUArchitecture)));
+                sections.Append(String.Format("CURRENTCULTURE:{0}\n", obj.CurrentCulture));
+                sections.Append(String.Format("CURRENTUICULTURE:{0}\n", obj.CurrentUICulture));
+                sections.Append(String.Format("GPU:{0}\n", Common.FormatListToString(obj.GPU)));
+                sections.Append(String.Format("HASBATTERY:{0}\n", obj.HasBattery));
+                sections.Append(String.Format("MACADDRESS:{0}\n", Common.FormatListToString(obj.MACAddress)));
+                sections.Append(String.Format("OS:{0}\n", obj.OS));
+                sections.Append(String.Format("OSWORDLENGTH :{0}\n", obj.OsWordLength));
+                sections.Append(String.Format("PARTOFDOMAIN:{0}\n", obj.PartOfDomain));
+                sections.Append(String.Format("PROCESSORCOUNT:{0}\n", obj.ProcessorCount));
+                sections.Append(String.Format("CORECOUNT:{0}\n", obj.CoreCount));
+                sections.Append(String.Format("RAM:{0}\n", obj.RAM));
+                sections.Append(String.Format("SCREENCOUNT:{0}\n", obj.ScreenCount));
+                sections.Append(String.Format("SCREENRESOLUTION:{0}\n", obj.ScreenRes));
+                sections.Append(String.Format("CLRVERSION:{0}\n", Common.FormatListToString(obj.CLRVersion)));
+                sections.Append(String.Format("UTCOFFSET:{0}\n", obj.UTCOffset));
 
             }
 
@@ -882,17 +875,16 @@ namespace Veltefen.Tracker.Transmit
             }
 
 
-            sB.AppendFormat("*INSTRUCTIONS#{0}", mac.ToString().Length);
-            mac.Append("****INSTRUCTIONS\n");
-            mac.Append(String.Format("SendReachOut:{0}", showNow.ToString()));
+            sectionIndex.AppendFormat("*INSTRUCTIONS#{0}", sections.ToString().Length);
+            sections.Append("****INSTRUCTIONS\n");
+            sections.Append(String.Format("SendReachOut:{0}", showNow.ToString()));
 
 
             string extraData;
-            int i;
             lock (App.FTListLocker)
             {
                 extraData = string.Empty;
-                for (i = 0; i < App.config.FeatureList.Count; i++)
+                for (int i = 0; i < App.config.FeatureList.Count; i++)
                 {
                     if (!App.config.FeatureList[i].Sent)
                     {
@@ -903,7 +895,7 @@ namespace Veltefen.Tracker.Transmit
                 if (extraData != String.Empty)
                 {
                     extraData = extraData.Remove(extraData.Length - 1);
-                    mac.Append(String.Format("\nFTlist:{0}", extraData));
+                    sections.Append(String.Format("\nFTlist:{0}", extraData));
 
 
                 }
@@ -911,8 +903,7 @@ namespace Veltefen.Tracker.Transmit
 
             Configuration.SaveConfig(App.config);
 
-            string msg = String.Format("{0}\n{1}", sB.ToString(), mac.ToString());
-            return msg;
+            return String.Format("{0}\n{1}", sectionIndex.ToString(), sections.ToString());
         }
 
 
@@ -943,9 +934,7 @@ namespace Veltefen.Tracker.Transmit
 
         public static string EncryptKeyForReqData(string key)
         {
-            key = Common.EncryptString(key, App.config.SPUK);
-
-            return key;
+            return Common.EncryptString(key, App.config.SPUK);
         }
 
         private static string DoCallHome(string uri, string rType, string extraData)
@@ -1329,8 +1318,7 @@ namespace Veltefen.Tracker.Transmit
                 webRequest.CookieContainer = new CookieContainer();
                 webRequest.CookieContainer.Add(new Uri(uri), cookie);
                 string boundary = "----------ThIs_Is_tHe_bouNdaRY_$";
-                string contentType = "multipart/form-data; boundary=" + boundary;
-                webRequest.ContentType = contentType;
+                webRequest.ContentType = "multipart/form-data; boundary=" + boundary;
                 webRequest.Method = "POST";
 
                 Stream requestStream = null;
