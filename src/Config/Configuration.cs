@@ -31,12 +31,12 @@ namespace Veltefen.Tracker.Config
         {
             // Named global mutex keyed by the hashed file path, so every process using the same
             // settings location runs startup one at a time.
-            Mutex SDKMutex = new Mutex(false, @"Global\VeltefenStartMutex" + App.HashedFilePath);
+            Mutex startMutex = new Mutex(false, @"Global\VeltefenStartMutex" + App.HashedFilePath);
             
-            SDKMutex.SetAccessControl(App.SecuritySettings);
+            startMutex.SetAccessControl(App.SecuritySettings);
             // Held until the finally block below, so the whole load, registration and first log
             // events run under it.
-            SDKMutex.WaitOne();
+            startMutex.WaitOne();
 
             string path;
 
@@ -56,10 +56,10 @@ namespace Veltefen.Tracker.Config
                     TBConfig configObj = (TBConfig)tbConfig;
                     if (File.Exists(path))
                     {
-                        using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+                        using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
                         {
-                            ConfigMutex.SetAccessControl(App.SecuritySettings);
-                            ConfigMutex.WaitOne();
+                            configMutex.SetAccessControl(App.SecuritySettings);
+                            configMutex.WaitOne();
                             try
                             {
                                 // The file is read under the config mutex so a concurrent SaveConfig
@@ -102,7 +102,7 @@ namespace Veltefen.Tracker.Config
                             }
                             finally
                             {
-                                ConfigMutex.ReleaseMutex();
+                                configMutex.ReleaseMutex();
                             }
                         }
                         // Runs after the mutex is released because UpdateConfig may call
@@ -116,15 +116,15 @@ namespace Veltefen.Tracker.Config
                             // current system details.
                             if (App.config.FingerPrint == null || App.config.FingerPrint == "")
                             {
-                                using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+                                using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
                                 {
-                                    ConfigMutex.SetAccessControl(App.SecuritySettings);
-                                    ConfigMutex.WaitOne();
+                                    configMutex.SetAccessControl(App.SecuritySettings);
+                                    configMutex.WaitOne();
                                     SysInfoObj sysInfo = SysInfo.GetSystemInformation();
                                     App.config.FingerPrint = GetFingerPrint(sysInfo);
                                     App.config.SessionID = Guid.NewGuid().ToString();
                                     SaveConfig(App.config);
-                                    ConfigMutex.ReleaseMutex();
+                                    configMutex.ReleaseMutex();
                                 }
                             }
                             // Passing null because the method ignores its state argument; it only
@@ -152,15 +152,15 @@ namespace Veltefen.Tracker.Config
                         //tb-config.xml found and exist but no FingerPrint
                         else if (App.config.FingerPrint == null || App.config.FingerPrint == "")
                         {
-                            using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+                            using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
                             {
-                                ConfigMutex.SetAccessControl(App.SecuritySettings);
-                                ConfigMutex.WaitOne();
+                                configMutex.SetAccessControl(App.SecuritySettings);
+                                configMutex.WaitOne();
                                 SysInfoObj sysInfo = SysInfo.GetSystemInformation();
                                 App.config.FingerPrint = GetFingerPrint(sysInfo);
                                 App.config.SessionID = Guid.NewGuid().ToString();
                                 SaveConfig(App.config);
-                                ConfigMutex.ReleaseMutex();
+                                configMutex.ReleaseMutex();
                             }
                             CheckCallHomeThresholdExceeded(null);
                         }
@@ -185,16 +185,16 @@ namespace Veltefen.Tracker.Config
                     {
                         // No file yet: the config is built in memory and the file is first written
                         // by later saves, not here.
-                        using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+                        using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
                         {
-                            ConfigMutex.SetAccessControl(App.SecuritySettings);
-                            ConfigMutex.WaitOne();
+                            configMutex.SetAccessControl(App.SecuritySettings);
+                            configMutex.WaitOne();
                             App.config = CreateConfig(configObj);
                             App.config.SessionID = Guid.NewGuid().ToString();
                             SysInfoObj sysInfo = SysInfo.GetSystemInformationForNewReg();
                             CreateKeyPair();
                             CallHome.RegisterNew(sysInfo);
-                            ConfigMutex.ReleaseMutex();
+                            configMutex.ReleaseMutex();
                         }
 
                         if (App.config != null)
@@ -220,7 +220,7 @@ namespace Veltefen.Tracker.Config
 
                         // Logged before the session-start event, which is queued on the thread
                         // pool and so may land later.
-                        FileHandler.LogEvent(new CustomEvent(String.Format("App Start :> 0001")));
+                        FileHandler.LogEvent(new CustomEvent("App Start :> 0001"));
 
                         if (!App.tbc.MultiSessionEnabled)
                         {
@@ -240,8 +240,8 @@ namespace Veltefen.Tracker.Config
                 {
                     // Always released, even on failure, so other processes are not blocked on
                     // startup.
-                    SDKMutex.ReleaseMutex();
-                    SDKMutex.Close();
+                    startMutex.ReleaseMutex();
+                    startMutex.Close();
                 }
 
             // Loaded status depends only on registration success, not on which branch above ran.
@@ -259,11 +259,10 @@ namespace Veltefen.Tracker.Config
         {
             if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
             {
-                object SysInfoSyncedObject = new object();
-                using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
+                using (Mutex syncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
                 {
-                    SyncMutex.SetAccessControl(App.SecuritySettings);
-                    SyncMutex.WaitOne();
+                    syncMutex.SetAccessControl(App.SecuritySettings);
+                    syncMutex.WaitOne();
 
                     // Reloads LastSync from disk so a sync done by another process inside the
                     // interval is not repeated.
@@ -278,7 +277,7 @@ namespace Veltefen.Tracker.Config
                             UpdateLastCallHome();
                         }
                     }
-                    SyncMutex.ReleaseMutex();
+                    syncMutex.ReleaseMutex();
                 }
             }
         }
@@ -290,18 +289,17 @@ namespace Veltefen.Tracker.Config
         {
             if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
             {
-                object SysInfoSyncedObject = new object();
-                using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
+                using (Mutex syncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
                 {
-                    SyncMutex.SetAccessControl(App.SecuritySettings);
-                    SyncMutex.WaitOne();
+                    syncMutex.SetAccessControl(App.SecuritySettings);
+                    syncMutex.WaitOne();
                     SysInfoObj sysInfo = null;
                         SysInfo.CheckSystemInformation(ref sysInfo);
                         if (CallHome.Sync(sysInfo, false))
                         {
                             UpdateLastCallHome();
                         }
-                    SyncMutex.ReleaseMutex();
+                    syncMutex.ReleaseMutex();
                 }
             }
         }
@@ -376,7 +374,7 @@ namespace Veltefen.Tracker.Config
                     updateConfigInFile = true;
                 }
 
-                bool LogKeyChanges = false;
+                bool logKeyChanges = false;
 
                 // A missing value resets the stored field without marking a change, so the reset
                 // is not saved unless something else changed.
@@ -386,8 +384,8 @@ namespace Veltefen.Tracker.Config
                 }
                 else if (!App.config.TypeOfKey.Equals(configObj.KeyType))
                 {
-                    App.config.TypeOfKey = (KeyType)Convert.ToInt16(configObj.KeyType);
-                    LogKeyChanges = true;
+                    App.config.TypeOfKey = configObj.KeyType.Value;
+                    logKeyChanges = true;
                     updateConfigInFile = true;
                 }
                 if (!configObj.KeyExpired.HasValue)
@@ -397,7 +395,7 @@ namespace Veltefen.Tracker.Config
                 else if (!App.config.KeyExpired.Equals(configObj.KeyExpired))
                 {
                     App.config.KeyExpired = configObj.KeyExpired.Value;
-                    LogKeyChanges = true;
+                    logKeyChanges = true;
                     updateConfigInFile = true;
                 }
                 if (!configObj.KeyActiviated.HasValue)
@@ -407,7 +405,7 @@ namespace Veltefen.Tracker.Config
                 else if (!App.config.KeyActiviated.Equals(configObj.KeyActiviated))
                 {
                     App.config.KeyActiviated = configObj.KeyActiviated.Value;
-                    LogKeyChanges = true;
+                    logKeyChanges = true;
                     updateConfigInFile = true;
                 }
                 if (!configObj.KeyBlacklisted.HasValue)
@@ -417,7 +415,7 @@ namespace Veltefen.Tracker.Config
                 else if (!App.config.KeyBlacklisted.Equals(configObj.KeyBlacklisted))
                 {
                     App.config.KeyBlacklisted = configObj.KeyBlacklisted.Value;
-                    LogKeyChanges = true;
+                    logKeyChanges = true;
                     updateConfigInFile = true;
                 }
                 if (!configObj.KeyWhitelisted.HasValue)
@@ -427,7 +425,7 @@ namespace Veltefen.Tracker.Config
                 else if (!App.config.KeyWhitelisted.Equals(configObj.KeyWhitelisted))
                 {
                     App.config.KeyWhitelisted = configObj.KeyWhitelisted.Value;
-                    LogKeyChanges = true;
+                    logKeyChanges = true;
                     updateConfigInFile = true;
                 }
                 // The call-home URL is taken from the host only when none is stored; a stored URL
@@ -443,7 +441,7 @@ namespace Veltefen.Tracker.Config
 
                 // Any licence field change flags the licence section for the next sync and logs
                 // the new state.
-                if (LogKeyChanges)
+                if (logKeyChanges)
                 {
                     App.config.LicenseInfoSectionChange = 1;
                     LogKeyChange();
@@ -465,13 +463,13 @@ namespace Veltefen.Tracker.Config
 
         public static void UpdateFingerPrint(SysInfoObj sysinfo)
         {
-            using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+            using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
             {
-                ConfigMutex.SetAccessControl(App.SecuritySettings);
-                ConfigMutex.WaitOne();
+                configMutex.SetAccessControl(App.SecuritySettings);
+                configMutex.WaitOne();
                 App.config.FingerPrint = GetFingerPrint(sysinfo);
                 SaveConfig(App.config);
-                ConfigMutex.ReleaseMutex();
+                configMutex.ReleaseMutex();
             }
         }
 
@@ -481,38 +479,38 @@ namespace Veltefen.Tracker.Config
         /// </summary>
         private static string GetFingerPrint(SysInfoObj sysInfo)
         {
-            StringBuilder str = new StringBuilder();
+            StringBuilder fingerPrintSource = new StringBuilder();
             try
             {
-                str.Append(Common.FormatListToString<string>(sysInfo.MACAddress));
-                str.Append(Common.FormatListToString<CPU>(sysInfo.CPU));
-                string str2 = String.Empty;
+                fingerPrintSource.Append(Common.FormatListToString<string>(sysInfo.MACAddress));
+                fingerPrintSource.Append(Common.FormatListToString<CPU>(sysInfo.CPU));
+                string folder = String.Empty;
                 if (App.tbc.FilePath == String.Empty)
                 {
                     try
                     {
-                        str2 = Path.GetDirectoryName(Application.ExecutablePath);
+                        folder = Path.GetDirectoryName(Application.ExecutablePath);
                     }
                     catch
                     {
                         // Fallback for hosts where the executable path is unavailable; CodeBase is
                         // a URI, so the folder string differs from the plain path.
-                        str2 = Path.GetDirectoryName(Assembly.GetAssembly(typeof(Configuration)).CodeBase);
+                        folder = Path.GetDirectoryName(Assembly.GetAssembly(typeof(Configuration)).CodeBase);
                     }
 
                 }
                 else
                 {
-                    str2 = App.tbc.FilePath;
+                    folder = App.tbc.FilePath;
                 }
-                str.Append(str2);
+                fingerPrintSource.Append(folder);
             }
             catch (Exception exc)
             {
                 FileHandler.LogError("GetFingerPrint", exc.Message);
 
             }
-            return Common.HashSHA256(str.ToString());
+            return Common.HashSHA256(fingerPrintSource.ToString());
         }
 
         internal static void CreateKeyPair()
@@ -527,20 +525,13 @@ namespace Veltefen.Tracker.Config
 
                 RsaPrivateCrtKeyParameters param = (RsaPrivateCrtKeyParameters)pair.Private;
 
-                byte[] exponentBytes = param.Exponent.ToByteArray();
-                App.config.PRKExponent = Convert.ToBase64String(exponentBytes);
-                byte[] ModulusBytes = param.Modulus.ToByteArray();
-                App.config.PRKModulus = Convert.ToBase64String(ModulusBytes);
-                byte[] pBytes = param.P.ToByteArray();
-                App.config.PRKp = Convert.ToBase64String(pBytes);
-                byte[] qBytes = param.Q.ToByteArray();
-                App.config.PRKq = Convert.ToBase64String(qBytes);
-                byte[] dpBytes = param.DP.ToByteArray();
-                App.config.PRKdP = Convert.ToBase64String(dpBytes);
-                byte[] dqBytes = param.DQ.ToByteArray();
-                App.config.PRKdQ = Convert.ToBase64String(dqBytes);
-                byte[] qinvBytes = param.QInv.ToByteArray();
-                App.config.PRKqInv = Convert.ToBase64String(qinvBytes);
+                App.config.PRKExponent = Convert.ToBase64String(param.Exponent.ToByteArray());
+                App.config.PRKModulus = Convert.ToBase64String(param.Modulus.ToByteArray());
+                App.config.PRKp = Convert.ToBase64String(param.P.ToByteArray());
+                App.config.PRKq = Convert.ToBase64String(param.Q.ToByteArray());
+                App.config.PRKdP = Convert.ToBase64String(param.DP.ToByteArray());
+                App.config.PRKdQ = Convert.ToBase64String(param.DQ.ToByteArray());
+                App.config.PRKqInv = Convert.ToBase64String(param.QInv.ToByteArray());
 
                 // The public key stored is the modulus only; the public exponent is not saved.
                 byte[] pukBytes = param.Modulus.ToByteArray();
@@ -577,7 +568,7 @@ namespace Veltefen.Tracker.Config
                 }
                 else
                 {
-                    configObject.TypeOfKey = (KeyType)Convert.ToInt16(configObj.KeyType);
+                    configObject.TypeOfKey = configObj.KeyType.Value;
                 }
 
                 if (!configObj.KeyExpired.HasValue)
@@ -644,10 +635,10 @@ namespace Veltefen.Tracker.Config
         {
             try
             {
-                using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+                using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
                 {
-                    ConfigMutex.SetAccessControl(App.SecuritySettings);
-                    ConfigMutex.WaitOne();
+                    configMutex.SetAccessControl(App.SecuritySettings);
+                    configMutex.WaitOne();
                     string path;
                     if (App.tbc.FilePath.Equals(String.Empty))
                     {
@@ -659,7 +650,7 @@ namespace Veltefen.Tracker.Config
                     }
 
                     Common.SerializeObject(config, typeof(ConfigurationObj), path);
-                    ConfigMutex.ReleaseMutex();
+                    configMutex.ReleaseMutex();
                 }
             }
             catch (Exception exc)
@@ -715,16 +706,15 @@ namespace Veltefen.Tracker.Config
             message = "";
             if ((DateTime.Now - App.config.LastMessageCheck).TotalMinutes > App.config.MessageCheckTimeThreshold)
             {
-                messageCount = 0;
                 try
                 {
-                    bool sdkToken = true;
-                    messageCount = CallHome.MessageCheck(out message, out returnedType, acceptOnlyType, out sdkToken); 
-                    // The check time is saved only for fewer than two messages and a valid token,
+                    bool success = true;
+                    messageCount = CallHome.MessageCheck(out message, out returnedType, acceptOnlyType, out success);
+                    // The check time is saved only for fewer than two messages from a successful call,
                     // so larger batches are fetched again next time.
                     if (messageCount < 2)
                     {
-                        if (sdkToken)
+                        if (success)
                         {
                             UpdateLastMessageCheck();
                         }
@@ -799,12 +789,12 @@ namespace Veltefen.Tracker.Config
             try
             {
                 // prevents calling 'Sync', while the flush not finished.
-                using (Mutex SyncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
+                using (Mutex syncMutex = new Mutex(false, @"Global\VeltefenSyncMutex" + App.HashedFilePath))
                 {
                     if (App.config.MTime < DateTimeUtilities.CurrentUnixMs())
                     {
-                        SyncMutex.SetAccessControl(App.SecuritySettings);
-                        SyncMutex.WaitOne();
+                        syncMutex.SetAccessControl(App.SecuritySettings);
+                        syncMutex.WaitOne();
 
                         UpdateThresholdFromFile();
 
@@ -817,7 +807,7 @@ namespace Veltefen.Tracker.Config
                                 UpdateLastCallHome();
                             }
                         }
-                        SyncMutex.ReleaseMutex();
+                        syncMutex.ReleaseMutex();
                     }
                 }
             }
@@ -833,7 +823,7 @@ namespace Veltefen.Tracker.Config
         private static void UpdateThresholdFromFile()
         {
             // for updating MTime values - File -> Memory
-            ConfigurationObj cfgObj = new ConfigurationObj();
+            ConfigurationObj cfgObj;
             string path;
 
             if (App.tbc.FilePath.Equals(String.Empty))
@@ -845,10 +835,10 @@ namespace Veltefen.Tracker.Config
                 path = App.tbc.FilePath + @"tbconfig.xml";
             }
 
-            using (Mutex ConfigMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
+            using (Mutex configMutex = new Mutex(false, @"Global\VeltefenConfigMutex" + App.HashedFilePath))
             {
-                ConfigMutex.SetAccessControl(App.SecuritySettings);
-                ConfigMutex.WaitOne();
+                configMutex.SetAccessControl(App.SecuritySettings);
+                configMutex.WaitOne();
                 cfgObj = (ConfigurationObj)Common.DeserializeObject(typeof(ConfigurationObj), path);
 
                 // A missing or unreadable file keeps the in-memory LastSync.
@@ -856,7 +846,7 @@ namespace Veltefen.Tracker.Config
                 {
                     App.config.LastSync = cfgObj.LastSync;
                 }
-                ConfigMutex.ReleaseMutex();
+                configMutex.ReleaseMutex();
 
             }
         }
