@@ -116,8 +116,8 @@ namespace Veltefen.Tracker
                                     // ":>" without spaces keeps the ISO time intact, since it
                                     // contains only single colons, and element 1 is the sequence
                                     // number.
-                                    string[] separators = Regex.Split(sequenceLine, ":>");
-                                    sequenceLine = separators[1];
+                                    string[] fields = Regex.Split(sequenceLine, ":>");
+                                    sequenceLine = fields[1];
                                     reader.Close();
                                     reader.Dispose();
                                 }
@@ -564,8 +564,8 @@ namespace Veltefen.Tracker
                                 using (TextReader reader = new StreamReader(tbLogFile))
                                 {
                                     sequenceLine = reader.ReadLine();
-                                    string[] separators = Regex.Split(sequenceLine, ":>");
-                                    sequenceLine = separators[1];
+                                    string[] fields = Regex.Split(sequenceLine, ":>");
+                                    sequenceLine = fields[1];
                                     reader.Close();
                                     reader.Dispose();
                                 }
@@ -828,7 +828,7 @@ namespace Veltefen.Tracker
             }
             catch
             {
-                return new[] { (long)0, (long)0 };
+                return new long[] { 0, 0 };
             }
         }
 
@@ -847,7 +847,6 @@ namespace Veltefen.Tracker
 
                     try
                     {
-                        long sequenceFromLog = 0;
                         string tbLogFile;
 
                         if (App.tbc.FilePath.Equals(string.Empty))
@@ -867,11 +866,9 @@ namespace Veltefen.Tracker
                             reader.Close();
                         }
 
-                        string[] separators = Regex.Split(sequenceLine, ":>");
-                        sequenceLine = separators[1];
-                        sequenceFromLog = Convert.ToInt64(sequenceLine.Trim());
-
-                        return sequenceFromLog;
+                        string[] fields = Regex.Split(sequenceLine, ":>");
+                        sequenceLine = fields[1];
+                        return Convert.ToInt64(sequenceLine.Trim());
                     }
                     finally
                     {
