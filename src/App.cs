@@ -8,7 +8,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Veltefen.Cryptography;
 using Org.BouncyCastle.Utilities.Date;
-using ThisAssembly = System.Reflection.Assembly;
 using Veltefen.Tracker.SystemInfo;
 using Veltefen.Tracker.Transmit;
 using System.Collections.Generic;
@@ -74,7 +73,7 @@ namespace Veltefen.Tracker
             var dtBuild = new DateTime();
             try
             {
-                var sLocation = ThisAssembly.GetCallingAssembly().Location;
+                var sLocation = Assembly.GetCallingAssembly().Location;
                 var bufferLength = 2048;
                 var buffer = new byte[bufferLength];
                 Stream file = null;

@@ -17,7 +17,7 @@ namespace Veltefen.Tracker
             get { return windowOpened; }
             set { windowOpened = value; }
         }
-        public static Thread t;
+        public static Thread windowThread;
         /// <summary>
         /// Thread entry: expects a string array with size at index 1, position code at 2 and URL at
         /// 3; index 0 is not read.
@@ -26,7 +26,7 @@ namespace Veltefen.Tracker
         {
             WindowOpened = true;
             // Kept so other code can reach the thread running the window's message loop.
-            t = Thread.CurrentThread;
+            windowThread = Thread.CurrentThread;
             string[] para = (string[])parameters;
 
             string windowSize = para[1];
@@ -53,11 +53,11 @@ namespace Veltefen.Tracker
             // pixel sizes below are client sizes.
             webForm.ClientSize = new System.Drawing.Size(0, 0);
             int widthMargin = webForm.Size.Width;
-            int heighMargin = webForm.Size.Height;
-            webForm.ClientSize = new System.Drawing.Size(widthMargin + 100, heighMargin + 100);
+            int heightMargin = webForm.Size.Height;
+            webForm.ClientSize = new System.Drawing.Size(widthMargin + 100, heightMargin + 100);
 
             widthMargin = webForm.Width - webForm.ClientSize.Width;
-            heighMargin = webForm.Height - webForm.ClientSize.Height;
+            heightMargin = webForm.Height - webForm.ClientSize.Height;
 
             #region WindowSizes
 
@@ -88,7 +88,7 @@ namespace Veltefen.Tracker
             }
             else
             {
-                webForm.Height = Convert.ToInt32(window[1]) + heighMargin;
+                webForm.Height = Convert.ToInt32(window[1]) + heightMargin;
                 if (webForm.Height > screenY)
                 {
                     webForm.Height = screenY;
