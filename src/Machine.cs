@@ -80,18 +80,18 @@ namespace Veltefen.Tracker
 
             // The x86 struct marshals to 24 bytes, so a ReturnLen of 192 gives 8 entries.
             // ReturnLength is that count times 24, never more than ReturnLen.
-            Int32 cblr = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86));
-            var num = ReturnLen / cblr;
-            SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86[] Buffer = new SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86[num];
-            UInt32 ReturnLength = (uint)(num * cblr);
+            Int32 entrySize = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86));
+            var num = ReturnLen / entrySize;
+            SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86[] buffer = new SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx86[num];
+            UInt32 ReturnLength = (uint)(num * entrySize);
 
-            if (!GetLogicalProcessorInformation(Buffer, ref ReturnLength))
+            if (!GetLogicalProcessorInformation(buffer, ref ReturnLength))
                 throw Fail("GetLogicalProcessorInformation failed", "x86", Marshal.GetLastWin32Error().ToString());
 
             List<ProcessorInfo> list = new List<ProcessorInfo>();
             // Only relationship, flags and the 32-bit mask are kept; cache and node data are
             // dropped.
-            foreach (var info in Buffer)
+            foreach (var info in buffer)
                 list.Add(new ProcessorInfo(info.Relationship, info.Flags, info.ProcessorMask));
             return list;
         }
@@ -110,16 +110,16 @@ namespace Veltefen.Tracker
             if (err != ERROR_INSUFFICIENT_BUFFER)
                 throw Fail("Insufficient space in the buffer.", "x64", err.ToString());
 
-            Int32 cblr = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64));
-            var num = ReturnLen / cblr;
-            SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64[] Buffer = new SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64[num];
-            UInt32 ReturnLength = (uint)(num * cblr);
+            Int32 entrySize = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64));
+            var num = ReturnLen / entrySize;
+            SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64[] buffer = new SYSTEM_LOGICAL_PROCESSOR_INFORMATIONx64[num];
+            UInt32 ReturnLength = (uint)(num * entrySize);
 
-            if (!GetLogicalProcessorInformation(Buffer, ref ReturnLength))
+            if (!GetLogicalProcessorInformation(buffer, ref ReturnLength))
                 throw Fail("GetLogicalProcessorInformation failed", "x64", Marshal.GetLastWin32Error().ToString());
 
             List<ProcessorInfo> list = new List<ProcessorInfo>();
-            foreach(var info in Buffer)
+            foreach(var info in buffer)
                 list.Add(new ProcessorInfo(info.Relationship, info.Flags, info.ProcessorMask));
             return list;
         }
@@ -288,13 +288,13 @@ namespace Veltefen.Tracker
             }
 
 
-            DISPLAY_DEVICE _d = new DISPLAY_DEVICE(0);
+            DISPLAY_DEVICE monitor = new DISPLAY_DEVICE(0);
             for (int z = 0; z < devicenameList.Count; z++)
             {
                 int x = 0;
                 while (true)
                 {
-                    suc = EnumDisplayDevices(devicenameList[z], x, ref _d, 0);
+                    suc = EnumDisplayDevices(devicenameList[z], x, ref monitor, 0);
                     if (suc != true)
                     {
                         break;
